@@ -32,7 +32,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         // matches a reader that leaves unset members at their defaults.
         if((tmp = obj.id) != 0)
         {
-            ProtoWriter.WriteFieldHeader(1, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(1, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp, dest);
         }
         string tmp1;
@@ -42,64 +42,64 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
             ProtoWriter.WriteString(tmp1, dest);
         }
         PParamDTO.ValueType tmp2;
-        // Boolean is skipped because it is the enum value 0, the protobuf default. A reader that
-        // finds no field 3 leaves the value at its default of 0, which is Boolean, so the round
+        // VT_None is skipped because it is the enum value 0, the protobuf default. A reader that
+        // finds no field 3 leaves the value at its default of 0, which is VT_None, so the round
         // trip still holds. The same applies to ResourceDTO.
-        if((tmp2 = obj.value_type) != PParamDTO.ValueType.Boolean)
+        if((tmp2 = obj.value_type) != PParamDTO.ValueType.VT_None)
         {
-            ProtoWriter.WriteFieldHeader(3, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(3, WireType.Variant, dest);
             // Each case writes the member's own integer value, which must match the raw numbers
             // the reader switches on. The reader maps 0-4, 11-20 and 99. A value outside the
             // enum's declared members throws here instead of being written.
             switch (tmp2)
             {
-                case PParamDTO.ValueType.Boolean:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Boolean, dest);
+                case PParamDTO.ValueType.VT_None:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_None, dest);
                     break;
-                case PParamDTO.ValueType.Int32:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Int32, dest);
+                case PParamDTO.ValueType.VT_Any:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Any, dest);
                     break;
-                case PParamDTO.ValueType.Int16:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Int16, dest);
+                case PParamDTO.ValueType.VT_Id:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Id, dest);
                     break;
-                case PParamDTO.ValueType.UInt32:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UInt32, dest);
+                case PParamDTO.ValueType.VT_Int:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Int, dest);
                     break;
-                case PParamDTO.ValueType.UInt16:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UInt16, dest);
+                case PParamDTO.ValueType.VT_FixedPont:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_FixedPont, dest);
                     break;
-                case PParamDTO.ValueType.Value:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Value, dest);
+                case PParamDTO.ValueType.VT_ResourceBegin:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_ResourceBegin, dest);
                     break;
-                case PParamDTO.ValueType.Percent:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Percent, dest);
+                case PParamDTO.ValueType.VT_Resource2:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource2, dest);
                     break;
-                case PParamDTO.ValueType.PerMill:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.PerMill, dest);
+                case PParamDTO.ValueType.VT_Resource3:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource3, dest);
                     break;
-                case PParamDTO.ValueType.String:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.String, dest);
+                case PParamDTO.ValueType.VT_Resource4:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource4, dest);
                     break;
-                case PParamDTO.ValueType.Time:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Time, dest);
+                case PParamDTO.ValueType.VT_Resource5:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource5, dest);
                     break;
-                case PParamDTO.ValueType.UDateTime:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UDateTime, dest);
+                case PParamDTO.ValueType.VT_Resource6:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource6, dest);
                     break;
-                case PParamDTO.ValueType.Enum:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Enum, dest);
+                case PParamDTO.ValueType.VT_Resource7:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource7, dest);
                     break;
-                case PParamDTO.ValueType.Field:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Field, dest);
+                case PParamDTO.ValueType.VT_Resource8:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource8, dest);
                     break;
-                case PParamDTO.ValueType.LookUp:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.LookUp, dest);
+                case PParamDTO.ValueType.VT_Resource9:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource9, dest);
                     break;
-                case PParamDTO.ValueType.LookUpRef:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.LookUpRef, dest);
+                case PParamDTO.ValueType.VT_Resource10:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource10, dest);
                     break;
-                case PParamDTO.ValueType.Object:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Object, dest);
+                case PParamDTO.ValueType.VT_Enum:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Enum, dest);
                     break;
                 default:
                     ProtoWriter.ThrowEnumException(dest, tmp2);
@@ -109,7 +109,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         int tmp3;
         if((tmp3 = obj.int_value) != 0)
         {
-            ProtoWriter.WriteFieldHeader(4, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(4, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp3, dest);
         }
         string tmp4;
@@ -197,56 +197,56 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
                     switch(raw)
                     {
                         case 0:
-                            tmp = PParamDTO.ValueType.Boolean;
+                            tmp = PParamDTO.ValueType.VT_None;
                             break;
                         case 1:
-                            tmp = PParamDTO.ValueType.Int32;
+                            tmp = PParamDTO.ValueType.VT_Any;
                             break;
                         case 2:
-                            tmp = PParamDTO.ValueType.Int16;
+                            tmp = PParamDTO.ValueType.VT_Id;
                             break;
                         case 3:
-                            tmp = PParamDTO.ValueType.UInt32;
+                            tmp = PParamDTO.ValueType.VT_Int;
                             break;
                         case 4:
-                            tmp = PParamDTO.ValueType.UInt16;
+                            tmp = PParamDTO.ValueType.VT_FixedPont;
                             break;
                         // Wire values 5 through 10 and anything above 20 other than 99 are
                         // rejected. Adding a member to ValueType therefore needs a new case in
                         // this reader, in the ResourceDTO reader and in the standalone ValueType
                         // reader, or the new value will throw on read.
                         case 11:
-                            tmp = PParamDTO.ValueType.Value;
+                            tmp = PParamDTO.ValueType.VT_ResourceBegin;
                             break;
                         case 12:
-                            tmp = PParamDTO.ValueType.Percent;
+                            tmp = PParamDTO.ValueType.VT_Resource2;
                             break;
                         case 13:
-                            tmp = PParamDTO.ValueType.PerMill;
+                            tmp = PParamDTO.ValueType.VT_Resource3;
                             break;
                         case 14:
-                            tmp = PParamDTO.ValueType.String;
+                            tmp = PParamDTO.ValueType.VT_Resource4;
                             break;
                         case 15:
-                            tmp = PParamDTO.ValueType.Time;
+                            tmp = PParamDTO.ValueType.VT_Resource5;
                             break;
                         case 16:
-                            tmp = PParamDTO.ValueType.UDateTime;
+                            tmp = PParamDTO.ValueType.VT_Resource6;
                             break;
                         case 17:
-                            tmp = PParamDTO.ValueType.Enum;
+                            tmp = PParamDTO.ValueType.VT_Resource7;
                             break;
                         case 18:
-                            tmp = PParamDTO.ValueType.Field;
+                            tmp = PParamDTO.ValueType.VT_Resource8;
                             break;
                         case 19:
-                            tmp = PParamDTO.ValueType.LookUp;
+                            tmp = PParamDTO.ValueType.VT_Resource9;
                             break;
                         case 20:
-                            tmp = PParamDTO.ValueType.LookUpRef;
+                            tmp = PParamDTO.ValueType.VT_Resource10;
                             break;
                         case 99:
-                            tmp = PParamDTO.ValueType.Object;
+                            tmp = PParamDTO.ValueType.VT_Enum;
                             break;
                         default:
                             source.ThrowEnumException(typeof(PParamDTO.ValueType), raw);
@@ -319,7 +319,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         int tmp;
         if((tmp = obj.id) != 0)
         {
-            ProtoWriter.WriteFieldHeader(1, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(1, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp, dest);
         }
         string tmp1;
@@ -411,7 +411,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         int tmp;
         if((tmp = obj.id) != 0)
         {
-            ProtoWriter.WriteFieldHeader(1, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(1, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp, dest);
         }
         string tmp1;
@@ -423,7 +423,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         int tmp2;
         if((tmp2 = obj.value) != 0)
         {
-            ProtoWriter.WriteFieldHeader(3, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(3, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp2, dest);
         }
     }
@@ -473,7 +473,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         int tmp;
         if((tmp = obj.id) != 0)
         {
-            ProtoWriter.WriteFieldHeader(1, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(1, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp, dest);
         }
         string tmp1;
@@ -486,7 +486,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         // key_value follows the same rule as the other integers: 0 is omitted and reads back as 0.
         if((tmp2 = obj.key_value) != 0)
         {
-            ProtoWriter.WriteFieldHeader(3, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(3, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp2, dest);
         }
     }
@@ -705,7 +705,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         int tmp;
         if((tmp = obj.id) != 0)
         {
-            ProtoWriter.WriteFieldHeader(1, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(1, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp, dest);
         }
         string tmp1;
@@ -715,58 +715,58 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
             ProtoWriter.WriteString(tmp1, dest);
         }
         PParamDTO.ValueType tmp2;
-        if((tmp2 = obj.value_type) != PParamDTO.ValueType.Boolean)
+        if((tmp2 = obj.value_type) != PParamDTO.ValueType.VT_None)
         {
-            ProtoWriter.WriteFieldHeader(3, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(3, WireType.Variant, dest);
             switch (tmp2)
             {
-                case PParamDTO.ValueType.Boolean:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Boolean, dest);
+                case PParamDTO.ValueType.VT_None:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_None, dest);
                     break;
-                case PParamDTO.ValueType.Int32:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Int32, dest);
+                case PParamDTO.ValueType.VT_Any:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Any, dest);
                     break;
-                case PParamDTO.ValueType.Int16:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Int16, dest);
+                case PParamDTO.ValueType.VT_Id:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Id, dest);
                     break;
-                case PParamDTO.ValueType.UInt32:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UInt32, dest);
+                case PParamDTO.ValueType.VT_Int:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Int, dest);
                     break;
-                case PParamDTO.ValueType.UInt16:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UInt16, dest);
+                case PParamDTO.ValueType.VT_FixedPont:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_FixedPont, dest);
                     break;
-                case PParamDTO.ValueType.Value:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Value, dest);
+                case PParamDTO.ValueType.VT_ResourceBegin:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_ResourceBegin, dest);
                     break;
-                case PParamDTO.ValueType.Percent:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Percent, dest);
+                case PParamDTO.ValueType.VT_Resource2:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource2, dest);
                     break;
-                case PParamDTO.ValueType.PerMill:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.PerMill, dest);
+                case PParamDTO.ValueType.VT_Resource3:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource3, dest);
                     break;
-                case PParamDTO.ValueType.String:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.String, dest);
+                case PParamDTO.ValueType.VT_Resource4:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource4, dest);
                     break;
-                case PParamDTO.ValueType.Time:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Time, dest);
+                case PParamDTO.ValueType.VT_Resource5:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource5, dest);
                     break;
-                case PParamDTO.ValueType.UDateTime:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UDateTime, dest);
+                case PParamDTO.ValueType.VT_Resource6:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource6, dest);
                     break;
-                case PParamDTO.ValueType.Enum:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Enum, dest);
+                case PParamDTO.ValueType.VT_Resource7:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource7, dest);
                     break;
-                case PParamDTO.ValueType.Field:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Field, dest);
+                case PParamDTO.ValueType.VT_Resource8:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource8, dest);
                     break;
-                case PParamDTO.ValueType.LookUp:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.LookUp, dest);
+                case PParamDTO.ValueType.VT_Resource9:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource9, dest);
                     break;
-                case PParamDTO.ValueType.LookUpRef:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.LookUpRef, dest);
+                case PParamDTO.ValueType.VT_Resource10:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource10, dest);
                     break;
-                case PParamDTO.ValueType.Object:
-                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Object, dest);
+                case PParamDTO.ValueType.VT_Enum:
+                    ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Enum, dest);
                     break;
                 default:
                     ProtoWriter.ThrowEnumException(dest, tmp2);
@@ -810,52 +810,52 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
                     switch(raw)
                     {
                         case 0:
-                            tmp = PParamDTO.ValueType.Boolean;
+                            tmp = PParamDTO.ValueType.VT_None;
                             break;
                         case 1:
-                            tmp = PParamDTO.ValueType.Int32;
+                            tmp = PParamDTO.ValueType.VT_Any;
                             break;
                         case 2:
-                            tmp = PParamDTO.ValueType.Int16;
+                            tmp = PParamDTO.ValueType.VT_Id;
                             break;
                         case 3:
-                            tmp = PParamDTO.ValueType.UInt32;
+                            tmp = PParamDTO.ValueType.VT_Int;
                             break;
                         case 4:
-                            tmp = PParamDTO.ValueType.UInt16;
+                            tmp = PParamDTO.ValueType.VT_FixedPont;
                             break;
                         case 11:
-                            tmp = PParamDTO.ValueType.Value;
+                            tmp = PParamDTO.ValueType.VT_ResourceBegin;
                             break;
                         case 12:
-                            tmp = PParamDTO.ValueType.Percent;
+                            tmp = PParamDTO.ValueType.VT_Resource2;
                             break;
                         case 13:
-                            tmp = PParamDTO.ValueType.PerMill;
+                            tmp = PParamDTO.ValueType.VT_Resource3;
                             break;
                         case 14:
-                            tmp = PParamDTO.ValueType.String;
+                            tmp = PParamDTO.ValueType.VT_Resource4;
                             break;
                         case 15:
-                            tmp = PParamDTO.ValueType.Time;
+                            tmp = PParamDTO.ValueType.VT_Resource5;
                             break;
                         case 16:
-                            tmp = PParamDTO.ValueType.UDateTime;
+                            tmp = PParamDTO.ValueType.VT_Resource6;
                             break;
                         case 17:
-                            tmp = PParamDTO.ValueType.Enum;
+                            tmp = PParamDTO.ValueType.VT_Resource7;
                             break;
                         case 18:
-                            tmp = PParamDTO.ValueType.Field;
+                            tmp = PParamDTO.ValueType.VT_Resource8;
                             break;
                         case 19:
-                            tmp = PParamDTO.ValueType.LookUp;
+                            tmp = PParamDTO.ValueType.VT_Resource9;
                             break;
                         case 20:
-                            tmp = PParamDTO.ValueType.LookUpRef;
+                            tmp = PParamDTO.ValueType.VT_Resource10;
                             break;
                         case 99:
-                            tmp = PParamDTO.ValueType.Object;
+                            tmp = PParamDTO.ValueType.VT_Enum;
                             break;
                         default:
                             source.ThrowEnumException(typeof(PParamDTO.ValueType), raw);
@@ -890,7 +890,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         int tmp;
         if((tmp = obj.id) != 0)
         {
-            ProtoWriter.WriteFieldHeader(1, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(1, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp, dest);
         }
         string tmp1;
@@ -916,7 +916,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         int tmp3;
         if((tmp3 = obj.no_rows) != 0)
         {
-            ProtoWriter.WriteFieldHeader(4, WireType.Varint, dest);
+            ProtoWriter.WriteFieldHeader(4, WireType.Variant, dest);
             ProtoWriter.WriteInt32(tmp3, dest);
         }
         // Cells are written one header per value, which is the unpacked form. A null array and an
@@ -926,7 +926,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
         {
             foreach (int cell in tmp4)
             {
-                ProtoWriter.WriteFieldHeader(5, WireType.Varint, dest);
+                ProtoWriter.WriteFieldHeader(5, WireType.Variant, dest);
                 ProtoWriter.WriteInt32(cell, dest);
             }
         }
@@ -1017,7 +1017,7 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
                         // HasSubValue keeps returning true until the packed block's declared
                         // length is used up, so every varint inside the block becomes one cell. An
                         // empty block adds no cells.
-                        while (global::ProtoBuf.ProtoReader.HasSubValue(WireType.Varint, source))
+                        while (global::ProtoBuf.ProtoReader.HasSubValue(WireType.Variant, source))
                         {
                             list.Add(source.ReadInt32());
                         }
@@ -1073,56 +1073,56 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
     /// </summary>
     private static void Write(global::PParamDTO.ValueType r, ProtoWriter dest)
     {
-        ProtoWriter.WriteFieldHeader(1, WireType.Varint, dest);
+        ProtoWriter.WriteFieldHeader(1, WireType.Variant, dest);
         switch (r)
         {
-            case PParamDTO.ValueType.Boolean:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Boolean, dest);
+            case PParamDTO.ValueType.VT_None:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_None, dest);
                 break;
-            case PParamDTO.ValueType.Int32:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Int32, dest);
+            case PParamDTO.ValueType.VT_Any:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Any, dest);
                 break;
-            case PParamDTO.ValueType.Int16:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Int16, dest);
+            case PParamDTO.ValueType.VT_Id:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Id, dest);
                 break;
-            case PParamDTO.ValueType.UInt32:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UInt32, dest);
+            case PParamDTO.ValueType.VT_Int:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Int, dest);
                 break;
-            case PParamDTO.ValueType.UInt16:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UInt16, dest);
+            case PParamDTO.ValueType.VT_FixedPont:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_FixedPont, dest);
                 break;
-            case PParamDTO.ValueType.Value:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Value, dest);
+            case PParamDTO.ValueType.VT_ResourceBegin:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_ResourceBegin, dest);
                 break;
-            case PParamDTO.ValueType.Percent:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Percent, dest);
+            case PParamDTO.ValueType.VT_Resource2:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource2, dest);
                 break;
-            case PParamDTO.ValueType.PerMill:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.PerMill, dest);
+            case PParamDTO.ValueType.VT_Resource3:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource3, dest);
                 break;
-            case PParamDTO.ValueType.String:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.String, dest);
+            case PParamDTO.ValueType.VT_Resource4:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource4, dest);
                 break;
-            case PParamDTO.ValueType.Time:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Time, dest);
+            case PParamDTO.ValueType.VT_Resource5:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource5, dest);
                 break;
-            case PParamDTO.ValueType.UDateTime:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.UDateTime, dest);
+            case PParamDTO.ValueType.VT_Resource6:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource6, dest);
                 break;
-            case PParamDTO.ValueType.Enum:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Enum, dest);
+            case PParamDTO.ValueType.VT_Resource7:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource7, dest);
                 break;
-            case PParamDTO.ValueType.Field:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Field, dest);
+            case PParamDTO.ValueType.VT_Resource8:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource8, dest);
                 break;
-            case PParamDTO.ValueType.LookUp:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.LookUp, dest);
+            case PParamDTO.ValueType.VT_Resource9:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource9, dest);
                 break;
-            case PParamDTO.ValueType.LookUpRef:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.LookUpRef, dest);
+            case PParamDTO.ValueType.VT_Resource10:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Resource10, dest);
                 break;
-            case PParamDTO.ValueType.Object:
-                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.Object, dest);
+            case PParamDTO.ValueType.VT_Enum:
+                ProtoWriter.WriteInt32((int)PParamDTO.ValueType.VT_Enum, dest);
                 break;
             default:
                 ProtoWriter.ThrowEnumException(dest, r);
@@ -1136,59 +1136,59 @@ public sealed class PParamDTOSerializer : global::ProtoBuf.Meta.TypeModel
     /// </summary>
     private static global::PParamDTO.ValueType Read(global::PParamDTO.ValueType value, ProtoReader source)
     {
-        // The default of Boolean, which is 0, is returned only if a throw does not actually happen
+        // The default of VT_None, which is 0, is returned only if a throw does not actually happen
         // for an unmapped raw value.
         global::PParamDTO.ValueType r = default(global::PParamDTO.ValueType);
         int raw = source.ReadInt32();
         switch(raw)
         {
             case 0:
-                r = global::PParamDTO.ValueType.Boolean;
+                r = global::PParamDTO.ValueType.VT_None;
                 break;
             case 1:
-                r = global::PParamDTO.ValueType.Int32;
+                r = global::PParamDTO.ValueType.VT_Any;
                 break;
             case 2:
-                r = global::PParamDTO.ValueType.Int16;
+                r = global::PParamDTO.ValueType.VT_Id;
                 break;
             case 3:
-                r = global::PParamDTO.ValueType.UInt32;
+                r = global::PParamDTO.ValueType.VT_Int;
                 break;
             case 4:
-                r = global::PParamDTO.ValueType.UInt16;
+                r = global::PParamDTO.ValueType.VT_FixedPont;
                 break;
             case 11:
-                r = global::PParamDTO.ValueType.Value;
+                r = global::PParamDTO.ValueType.VT_ResourceBegin;
                 break;
             case 12:
-                r = global::PParamDTO.ValueType.Percent;
+                r = global::PParamDTO.ValueType.VT_Resource2;
                 break;
             case 13:
-                r = global::PParamDTO.ValueType.PerMill;
+                r = global::PParamDTO.ValueType.VT_Resource3;
                 break;
             case 14:
-                r = global::PParamDTO.ValueType.String;
+                r = global::PParamDTO.ValueType.VT_Resource4;
                 break;
             case 15:
-                r = global::PParamDTO.ValueType.Time;
+                r = global::PParamDTO.ValueType.VT_Resource5;
                 break;
             case 16:
-                r = global::PParamDTO.ValueType.UDateTime;
+                r = global::PParamDTO.ValueType.VT_Resource6;
                 break;
             case 17:
-                r = global::PParamDTO.ValueType.Enum;
+                r = global::PParamDTO.ValueType.VT_Resource7;
                 break;
             case 18:
-                r = global::PParamDTO.ValueType.Field;
+                r = global::PParamDTO.ValueType.VT_Resource8;
                 break;
             case 19:
-                r = global::PParamDTO.ValueType.LookUp;
+                r = global::PParamDTO.ValueType.VT_Resource9;
                 break;
             case 20:
-                r = global::PParamDTO.ValueType.LookUpRef;
+                r = global::PParamDTO.ValueType.VT_Resource10;
                 break;
             case 99:
-                r = global::PParamDTO.ValueType.Object;
+                r = global::PParamDTO.ValueType.VT_Enum;
                 break;
             default:
                 source.ThrowEnumException(typeof(PParamDTO.ValueType), raw);

@@ -5,7 +5,7 @@ using System;
 /// counters count only PacketType.User.
 /// </summary>
 internal sealed class ConnectionStatistics {
-    Connection connection;
+    NetConnection connection;
     long sentCount;
     long receivedCount;
     long queuedCount;
@@ -31,7 +31,7 @@ internal sealed class ConnectionStatistics {
     long[] sentUserCounts = new long[32];
     long[] receivedUserCounts = new long[32];
 
-    public ConnectionStatistics(Connection owner) {
+    public ConnectionStatistics(NetConnection owner) {
         if(owner == null) {
             throw new ArgumentNullException("connection");
         }

@@ -24,7 +24,7 @@ internal sealed class SecurityController {
         return status;
     }
 
-    public void EnableWithKey(SessionKey key) {
+    public void EnableWithKey(SymmetricKey key) {
         status = uLobby.LobbySecurityStatus.Enabled;
         session = new SecuritySession(key);
     }
@@ -46,12 +46,12 @@ internal sealed class SecurityController {
     /// Requires a session. Calling this before EnableWithKey or after Disable throws
     /// NullReferenceException.
     /// </summary>
-    public SessionKey GetSessionKey() {
+    public SymmetricKey GetSessionKey() {
         return session.GetKey();
     }
 
-    public bool TryEncryptPacket(ref Packet packet) {
-        Packet result = session != null ? session.Encrypt(packet) : keyPair.Encrypt(packet);
+    public bool TryEncryptPacket(ref NetworkBuffer packet) {
+        NetworkBuffer result = session != null ? session.Encrypt(packet) : keyPair.Encrypt(packet);
         if(result == null) {
             return false;
         }
@@ -62,11 +62,11 @@ internal sealed class SecurityController {
     /// <summary>
     /// Unlike TryDecryptPacket, this never falls back to the key pair.
     /// </summary>
-    public bool TryDecryptWithSession(ref Packet packet) {
+    public bool TryDecryptWithSession(ref NetworkBuffer packet) {
         if(session == null) {
             return false;
         }
-        Packet result = session.Decrypt(packet);
+        NetworkBuffer result = session.Decrypt(packet);
         if(result == null) {
             return false;
         }
@@ -78,11 +78,11 @@ internal sealed class SecurityController {
     /// Passes the packet through unchanged and reports success unless the status is Enabled. During
     /// Disabling the session still exists, but packets go out unencrypted.
     /// </summary>
-    public bool TryEncryptIfEnabled(ref Packet packet) {
+    public bool TryEncryptIfEnabled(ref NetworkBuffer packet) {
         if(session == null || status != uLobby.LobbySecurityStatus.Enabled) {
             return true;
         }
-        Packet result = session.Encrypt(packet);
+        NetworkBuffer result = session.Encrypt(packet);
         if(result == null) {
             return false;
         }
@@ -90,8 +90,8 @@ internal sealed class SecurityController {
         return true;
     }
 
-    public bool TryDecryptPacket(ref Packet packet) {
-        Packet result = session != null ? session.Decrypt(packet) : keyPair.Decrypt(packet);
+    public bool TryDecryptPacket(ref NetworkBuffer packet) {
+        NetworkBuffer result = session != null ? session.Decrypt(packet) : keyPair.Decrypt(packet);
         if(result == null) {
             return false;
         }
@@ -103,7 +103,7 @@ internal sealed class SecurityController {
         return SecuritySession.CreateNonce();
     }
 
-    public static bool HasSecurityHeader(Packet packet) {
+    public static bool HasSecurityHeader(NetworkBuffer packet) {
         // Checks only the first byte. An empty packet never has the header.
         return packet.Data.Length >= 1 && packet.Data[0] == 64;
     }

@@ -142,7 +142,7 @@ namespace uLobby
 
 		public override string ToString()
 		{
-			return "Name: " + this.name + ", ID: " + this.id + ", data: " + BinaryFormat.mq(this.rawData);
+			return "Name: " + this.name + ", ID: " + this.id + ", data: " + BitConverter.ToString(this.rawData);
 		}
 		#endregion
 	}

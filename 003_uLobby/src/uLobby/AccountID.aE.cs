@@ -18,7 +18,7 @@ namespace uLobby
 
 		public AccountID(string value)
 		{
-			Guard.ue(value, "value");
+			Check.Argument(value, "value");
 			this.SetValue(value);
 		}
 

@@ -235,14 +235,14 @@ public class FriendListRecord
                   " from account manager");
         // The owner account is awaited first because every invitation needs it as invitee.
         yield return ownerRequest.WaitUntilDone();
-        if (ownerRequest.HasFailed(request))
+        if (ownerRequest.Fail(request))
         {
             yield break;
         }
         foreach (var friendRequest in friendRequests)
         {
             yield return friendRequest.WaitUntilDone();
-            if (friendRequest.HasFailed(request))
+            if (friendRequest.Fail(request))
             {
                 yield break;
             }
@@ -254,7 +254,7 @@ public class FriendListRecord
         foreach (var invitationRequest in invitationRequests)
         {
             yield return invitationRequest.WaitUntilDone();
-            if (invitationRequest.HasFailed(request))
+            if (invitationRequest.Fail(request))
             {
                 yield break;
             }

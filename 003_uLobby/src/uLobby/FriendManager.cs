@@ -463,7 +463,7 @@ namespace uLobby
                 {
                     string errorMessage = string.Format("Failed adding account with ID {0} as a friend of account with ID {1}, since they are already friends", friend.id, account.id);
                     Log.Warning(LogFlags.Friend, errorMessage);
-                    request.Complete(new FriendException(errorMessage, FriendError.FriendAlreadyExists));
+                    request.Complete(new FriendException(errorMessage, FriendError.AlreadyFriends));
                 }
                 else
                 {
@@ -650,7 +650,7 @@ namespace uLobby
 
                         foreach (Request friendRequest in new[] { inviterAddRequest, recipientAddRequest })
                         {
-                            if (!friendRequest.isSuccessful && ((FriendException)friendRequest.exception).error != FriendError.FriendAlreadyExists)
+                            if (!friendRequest.isSuccessful && ((FriendException)friendRequest.exception).error != FriendError.AlreadyFriends)
                             {
                                 friendRequest.Fail(request);
                                 yield break;

@@ -361,8 +361,8 @@ namespace uLobby
 
 		public static LobbyConnectionError InitializeLobby(int maximumConnections, int listenPort)
 		{
-			Assert.Argument(maximumConnections >= 0, "Maximum number of connections must be a non-negative number");
-			Assert.State(activeLobby.ConnectionStatus == LobbyConnectionStatus.Disconnected, "Must be disconnected when initializing lobby");
+			Check.Argument(maximumConnections >= 0, "Maximum number of connections must be a non-negative number");
+			Check.Verify(activeLobby.ConnectionStatus == LobbyConnectionStatus.Disconnected, "Must be disconnected when initializing lobby");
 
 			bool isDefaultDatabase = false;
 			if (activeLobby.IsDatabaseEnabled && StorageManager == null)
@@ -423,7 +423,7 @@ namespace uLobby
 
 		public static LobbyConnectionError InitializeLobby(int maximumConnections, int listenPort, string databaseURL, int databasePort)
 		{
-			Assert.NotNull(databaseURL, "databaseURL");
+			Check.Argument(databaseURL, "databaseURL");
 
 			activeLobby.IsDatabaseEnabled = true;
 			activeLobby.DatabaseUrl = databaseURL;
@@ -434,9 +434,9 @@ namespace uLobby
 
 		public static LobbyConnectionError InitializeLobby(int maximumConnection, int listenPort, IStorageManager storageManager, IAccountOperations accountOperations, IFriendOperations friendOperations)
 		{
-			Assert.NotNull(storageManager, "storageManager");
-			Assert.NotNull(accountOperations, "accountOperations");
-			Assert.NotNull(friendOperations, "friendOperations");
+			Check.Argument(storageManager, "storageManager");
+			Check.Argument(accountOperations, "accountOperations");
+			Check.Argument(friendOperations, "friendOperations");
 
 			activeLobby.IsDatabaseEnabled = true;
 			FriendOperations = friendOperations;
@@ -458,7 +458,7 @@ namespace uLobby
 			{
 				foreach (NetConnection connection in activeLobby.ConnectionToPeer.Keys)
 				{
-					if (!activeLobby.SecurityLayers.ContainsKey(connection))
+					if (!activeLobby.SecurityControllers.ContainsKey(connection))
 					{
 						InitializePeerSecurity(connection);
 					}
@@ -469,8 +469,8 @@ namespace uLobby
 		public static void InitializeSecurity(LobbyPeer peer)
 		{
 			RequireIsLobby("initialize security");
-			Assert.Argument(peer != activeLobby.ConnectedLobby, "Cannot initialize security for lobby peer");
-			Assert.State(IsPeerConnected(peer), "Peer must be connected to initialize security");
+			Check.Argument(peer != activeLobby.ConnectedLobby, "Cannot initialize security for lobby peer");
+			Check.Verify(IsPeerConnected(peer), "Peer must be connected to initialize security");
 
 			InitializePeerSecurity(activeLobby.PeerToConnection[peer]);
 		}
@@ -485,9 +485,9 @@ namespace uLobby
 
 			if (includeCurrentPeers)
 			{
-				foreach (NetConnection connection in activeLobby.SecurityLayers.Keys)
+				foreach (NetConnection connection in activeLobby.SecurityControllers.Keys)
 				{
-					LobbySecurityStatus status = activeLobby.SecurityLayers[connection].GetStatus();
+					LobbySecurityStatus status = activeLobby.SecurityControllers[connection].GetStatus();
 					if (status == LobbySecurityStatus.Enabled)
 					{
 						UninitializePeerSecurity(connection);
@@ -504,65 +504,65 @@ namespace uLobby
 		public static void UninitializeSecurity(LobbyPeer peer)
 		{
 			RequireIsLobby("uninitialize security");
-			Assert.Argument(peer != activeLobby.ConnectedLobby, "Cannot uninitialize security for lobby peer");
-			Assert.State(IsPeerConnected(peer), "Peer must be connected to uninitialize security");
+			Check.Argument(peer != activeLobby.ConnectedLobby, "Cannot uninitialize security for lobby peer");
+			Check.Verify(IsPeerConnected(peer), "Peer must be connected to uninitialize security");
 
 			UninitializePeerSecurity(activeLobby.PeerToConnection[peer]);
 		}
 
 		private static void InitializePeerSecurity(NetConnection connection)
 		{
-			Assert.State(!activeLobby.SecurityLayers.ContainsKey(connection), "Cannot initialize security since peer already has security");
+			Check.Verify(!activeLobby.SecurityControllers.ContainsKey(connection), "Cannot initialize security since peer already has security");
 
 			Log.Info(LogFlags.Security, "Initializing security for connection ", connection);
 
-			SecurityLayer layer = null;
+			SecurityController layer = null;
 			try
 			{
-				layer = new SecurityLayer(activeLobby.LobbyPrivateKey);
+				layer = new SecurityController(activeLobby.LobbyPrivateKey);
 			}
 			catch (Exception e)
 			{
 				Log.Error(LogFlags.Security, "Exception throws during make securitylayer for ", connection, " message:", e.Message);
 				return;
 			}
-			activeLobby.SecurityLayers[connection] = layer;
+			activeLobby.SecurityControllers[connection] = layer;
 
 			SendInternalRpc(LobbyMessage.MessageType.SecurityRequest, connection, new object[] { layer.GetPublicKey() });
 		}
 
 		private static void UninitializePeerSecurity(NetConnection connection)
 		{
-			Assert.State(activeLobby.SecurityLayers.ContainsKey(connection),
+			Check.Verify(activeLobby.SecurityControllers.ContainsKey(connection),
 				"Cannot uninitialize security since peer does not have security");
-			Assert.State(activeLobby.SecurityLayers[connection].GetStatus() == LobbySecurityStatus.Enabled,
+			Check.Verify(activeLobby.SecurityControllers[connection].GetStatus() == LobbySecurityStatus.Enabled,
 				"Cannot uninitialize security while it is being initialized or uninitialized");
 
 			Log.Info(LogFlags.Security, "Uninitializing security for connection ", connection);
 
 			SendInternalRpc(LobbyMessage.MessageType.UnsecurityRequest, connection, new object[0]);
-			activeLobby.SecurityLayers[connection].Uninitialize();
+			activeLobby.SecurityControllers[connection].BeginDisabling();
 		}
 
 		private static void RemovePeerSecurity(NetConnection connection)
 		{
-			if (activeLobby.SecurityLayers.ContainsKey(connection))
+			if (activeLobby.SecurityControllers.ContainsKey(connection))
 			{
 				Log.Info(LogFlags.Security, "Removing security layer for connection ", connection);
-				activeLobby.SecurityLayers.Remove(connection);
+				activeLobby.SecurityControllers.Remove(connection);
 			}
 		}
 
 		internal static void HandleSecurityResponse(SymmetricKey key, LobbyMessage info)
 		{
-			if (!activeLobby.SecurityLayers.ContainsKey(info.GetConnection()))
+			if (!activeLobby.SecurityControllers.ContainsKey(info.GetConnection()))
 			{
-				Log.Warning(LogFlags.Message | LogFlags.Security, "Dropping security response from connection ", info.GetConnection(), " since it was not requested");
+				Log.Warning(LogFlags.BadMessage | LogFlags.Security, "Dropping security response from connection ", info.GetConnection(), " since it was not requested");
 				return;
 			}
 
 			Log.Info(LogFlags.Security, "Enabling security layer for connection ", info.GetConnection());
-			activeLobby.SecurityLayers[info.GetConnection()].Initialize(key);
+			activeLobby.SecurityControllers[info.GetConnection()].EnableWithKey(key);
 
 			if (activeLobby.ConnectionToPeer.ContainsKey(info.GetConnection()))
 			{
@@ -572,9 +572,9 @@ namespace uLobby
 
 		internal static void HandleUnsecurityResponse(LobbyMessage info)
 		{
-			if (!activeLobby.SecurityLayers.ContainsKey(info.GetConnection()))
+			if (!activeLobby.SecurityControllers.ContainsKey(info.GetConnection()))
 			{
-				Log.Warning(LogFlags.Message | LogFlags.Security, "Dropping security uninitialization response from connection ", info.GetConnection(), " since it was not requested");
+				Log.Warning(LogFlags.BadMessage | LogFlags.Security, "Dropping security uninitialization response from connection ", info.GetConnection(), " since it was not requested");
 				return;
 			}
 
@@ -614,7 +614,7 @@ namespace uLobby
 		{
 			if (type != LobbyPeerType.Server && type != LobbyPeerType.Client)
 			{
-				Log.Warning(LogFlags.Message | LogFlags.Lobby, "Dropping connect request on connection ", info.GetConnection(), " since peerType is invalid: ", type);
+				Log.Warning(LogFlags.BadMessage | LogFlags.Lobby, "Dropping connect request on connection ", info.GetConnection(), " since peerType is invalid: ", type);
 				return;
 			}
 
@@ -622,13 +622,13 @@ namespace uLobby
 
 			if (activeLobby.ConnectionToPeer.ContainsKey(info.GetConnection()))
 			{
-				Log.Warning(LogFlags.Message | LogFlags.Lobby, "Dropping connect request on connection ", info.GetConnection(),
+				Log.Warning(LogFlags.BadMessage | LogFlags.Lobby, "Dropping connect request on connection ", info.GetConnection(),
 					" since peer is already connected");
 				return;
 			}
 
-			SecurityLayer securityLayer;
-			if (activeLobby.SecurityLayers.TryGetValue(info.GetConnection(), out securityLayer) && securityLayer.GetStatus() != LobbySecurityStatus.Enabled)
+			SecurityController securityLayer;
+			if (activeLobby.SecurityControllers.TryGetValue(info.GetConnection(), out securityLayer) && securityLayer.GetStatus() != LobbySecurityStatus.Enabled)
 			{
 				Log.Warning(LogFlags.Security | LogFlags.Lobby, "Ignoring connect request until security has been initialized");
 				return;
@@ -671,7 +671,7 @@ namespace uLobby
 			}
 			SendMessages("OnPeerConnected", peer);
 
-			if (activeLobby.SecurityLayers.ContainsKey(connection))
+			if (activeLobby.SecurityControllers.ContainsKey(connection))
 			{
 				SendPeerSecurityInitialized(peer);
 			}
@@ -775,7 +775,7 @@ namespace uLobby
 
 		private static void RequireIsLobby(string action)
 		{
-			Assert.State(isConnected && isLobby, "Must be connected as lobby to " + action);
+			Check.Verify(isConnected && isLobby, "Must be connected as lobby to " + action);
 		}
 
 		#endregion
@@ -796,7 +796,7 @@ namespace uLobby
 
 		internal static void SetDatabase(string URL, int port)
 		{
-			Assert.NotNull(URL, "databaseURL");
+			Check.Argument(URL, "databaseURL");
 			activeLobby.IsDatabaseEnabled = true;
 			activeLobby.DatabaseUrl = URL;
 			activeLobby.DatabasePort = port;
@@ -857,7 +857,7 @@ namespace uLobby
 			get { return activeLobby.SymmetricKeySize; }
 			set
 			{
-				Assert.Argument(KeySizes.IsValidSymmetricKeySize(value), "Invalid symmetric key size specified");
+				Check.Argument(KeySizes.IsValidSymmetricKeySize(value), "Invalid symmetric key size specified");
 				activeLobby.SymmetricKeySize = value;
 			}
 		}
@@ -935,8 +935,8 @@ namespace uLobby
 		private static LobbyConnectionError InternalConnect(uLink.NetworkEndPoint endPoint, string password, LobbyPeerType peerType)
 		{
 			// Make sure we're disconnected
-			Assert.State(activeLobby.ConnectionStatus == LobbyConnectionStatus.Disconnected, "Must be disconnected when attempting to connect");
-			Assert.Argument(peerType == LobbyPeerType.Server || peerType == LobbyPeerType.Client, "");
+			Check.Verify(activeLobby.ConnectionStatus == LobbyConnectionStatus.Disconnected, "Must be disconnected when attempting to connect");
+			Check.Argument(peerType == LobbyPeerType.Server || peerType == LobbyPeerType.Client, "");
 
 			// Report to logger whether we're connecting as server or client
 			if (peerType == LobbyPeerType.Server)
@@ -1109,10 +1109,10 @@ namespace uLobby
 
 		public static void CloseConnection(LobbyPeer peer, bool sendDisconnectionNotification, int timeout = 200)
 		{
-			Assert.NotNull(peer, "peer");
-			Assert.State(activeLobby.ConnectionStatus != LobbyConnectionStatus.Disconnected, "Cannot close connection when disconnected");
-			Assert.State(activeLobby.IsLobbyPeer() || peer == activeLobby.ConnectedLobby, "Servers and clients can only close the connection to the lobby");
-			Assert.State(peer != activeLobby.LocalPeer, "Peer cannot close connection to itself");
+			Check.Argument(peer, "peer");
+			Check.Verify(activeLobby.ConnectionStatus != LobbyConnectionStatus.Disconnected, "Cannot close connection when disconnected");
+			Check.Verify(activeLobby.IsLobbyPeer() || peer == activeLobby.ConnectedLobby, "Servers and clients can only close the connection to the lobby");
+			Check.Verify(peer != activeLobby.LocalPeer, "Peer cannot close connection to itself");
 
 			if (activeLobby.IsLobbyPeer())
 			{
@@ -1227,7 +1227,7 @@ namespace uLobby
 
 		private static void SendRPC(LobbyMessageFlags options, string rpcName, LobbyPeer target, object[] args)
 		{
-			Assert.Argument(activeLobby.IsLobbyPeer() || target == activeLobby.ConnectedLobby, "Invalid RPC target: " + target + ", servers and clients can only send RPCs to the lobby");
+			Check.Argument(activeLobby.IsLobbyPeer() || target == activeLobby.ConnectedLobby, "Invalid RPC target: " + target + ", servers and clients can only send RPCs to the lobby");
 			if (target != activeLobby.LocalPeer && !activeLobby.PeerToConnection.ContainsKey(target))
 			{
 				Log.Warning(LogFlags.RPC, "Ignoring sending RPC ", PrintRPC(rpcName), " since peer ", target, " is no longer connected");
@@ -1238,7 +1238,7 @@ namespace uLobby
 			activeLobby.Metrics.rpcsSent.successful.Increment(1);
 
 			LobbyMessage message = LobbyMessage.Create(options, rpcName, LobbyMessage.MessageType.None);
-			activeLobby.RpcRouter.WriteRpc(message.GetStream(), rpcName, args);
+			Serializer.WriteArguments(message.GetStream(), args);
 			SendMessage(message, target);
 		}
 
@@ -1259,13 +1259,13 @@ namespace uLobby
 			NetworkBuffer buffer = BufferUtility.FromBitStream(message.GetStream());
 
 			// Try to encrypt outgoing messages if security has been initialized
-			if (message.IsEncrypted() && activeLobby.SecurityLayers.ContainsKey(connection))
+			if (message.IsEncrypted() && activeLobby.SecurityControllers.ContainsKey(connection))
 			{
-				SecurityLayer securityLayer = activeLobby.SecurityLayers[connection];
-				if ((activeLobby.IsLobbyPeer() && !securityLayer.ServerEncrypt(ref buffer)) ||
-					(!activeLobby.IsLobbyPeer() && !securityLayer.ClientEncrypt(ref buffer)))
+				SecurityController securityLayer = activeLobby.SecurityControllers[connection];
+				if ((activeLobby.IsLobbyPeer() && !securityLayer.TryEncryptIfEnabled(ref buffer)) ||
+					(!activeLobby.IsLobbyPeer() && !securityLayer.TryEncryptPacket(ref buffer)))
 				{
-					Log.Error(LogFlags.Message | LogFlags.Security, "Dropping outgoing message on connection ", connection, " since encryption failed");
+					Log.Error(LogFlags.BadMessage | LogFlags.Security, "Dropping outgoing message on connection ", connection, " since encryption failed");
 					return;
 				}
 			}
@@ -1278,7 +1278,7 @@ namespace uLobby
 			connection.Send(buffer, message.GetChannel());
 		}
 
-		internal static void RegisterSystem(ILobbySystem newSystem)
+		internal static void RegisterSystem(ILifecycle newSystem)
 		{
 			if (!activeLobby.Systems.Contains(newSystem))
 			{
@@ -1287,30 +1287,30 @@ namespace uLobby
 			}
 		}
 
-		internal static void UnregisterSystem(ILobbySystem newSystem)
+		internal static void UnregisterSystem(ILifecycle newSystem)
 		{
 			if (activeLobby.Systems.Contains(newSystem))
 			{
 				activeLobby.Systems.Remove(newSystem);
 				activeLobby.Listeners.Remove(newSystem);
-				newSystem.HandleStopped();
+				newSystem.Stop();
 			}
 		}
 
 		internal static void StartSystems()
 		{
-			Log.Debug(LogFlags.Lobby, "Starting ", Grammar.Pluralize(activeLobby.Systems.Count, "system"));
-			foreach (ILobbySystem system in new List<ILobbySystem>(activeLobby.Systems))
+			Log.Debug(LogFlags.Lobby, "Starting ", activeLobby.Systems.Count.FormatUnit("system"));
+			foreach (ILifecycle system in new List<ILifecycle>(activeLobby.Systems))
 			{
-				system.HandleStarted();
+				system.Start();
 			}
 		}
 
 		internal static void StopSystems()
 		{
-			foreach (ILobbySystem system in new List<ILobbySystem>(activeLobby.Systems))
+			foreach (ILifecycle system in new List<ILifecycle>(activeLobby.Systems))
 			{
-				system.HandleStopped();
+				system.Stop();
 			}
 		}
 
@@ -1342,7 +1342,7 @@ namespace uLobby
 			NetworkEvent networkEvent;
 			uLink.NetworkEndPoint endPoint;
 			NetConnection connection;
-			NetworkChannel channel;
+			DeliveryMode channel;
 
 			while (ReadNetworkEvent(buffer, out networkEvent, out connection, out endPoint, out channel))
 			{
@@ -1378,9 +1378,9 @@ namespace uLobby
 			}
 		}
 
-		private static bool ReadNetworkEvent(NetworkBuffer buffer, out NetworkEvent networkEvent, out NetConnection connection, out uLink.NetworkEndPoint endPoint, out NetworkChannel channel)
+		private static bool ReadNetworkEvent(NetworkBuffer buffer, out NetworkEvent networkEvent, out NetConnection connection, out uLink.NetworkEndPoint endPoint, out DeliveryMode channel)
 		{
-			Assert.State(activeLobby.ConnectionStatus != LobbyConnectionStatus.Disconnected, "Cannot read messages when disconnected");
+			Check.Verify(activeLobby.ConnectionStatus != LobbyConnectionStatus.Disconnected, "Cannot read messages when disconnected");
 			if (activeLobby.IsLobbyPeer())
 			{
 				return activeLobby.Server.ReadEvent(buffer, out networkEvent, out connection, out endPoint, out channel);
@@ -1389,32 +1389,32 @@ namespace uLobby
 			return activeLobby.Client.ReadEvent(buffer, out networkEvent, out endPoint, out channel);
 		}
 
-		private static void HandleRead(NetworkBuffer buffer, NetConnection connection, uLink.NetworkEndPoint sender, NetworkChannel channel, bool isLocal)
+		private static void HandleRead(NetworkBuffer buffer, NetConnection connection, uLink.NetworkEndPoint sender, DeliveryMode channel, bool isLocal)
 		{
 			if (!isLocal && connection.GetState() != ConnectionState.Connected)
 			{
-				Log.Debug(LogFlags.Message | LogFlags.Network, "Dropping incoming message on connection ", connection, " since the connection is not connected");
+				Log.Debug(LogFlags.BadMessage | LogFlags.Network, "Dropping incoming message on connection ", connection, " since the connection is not connected");
 				return;
 			}
 
 			Log.Info(LogFlags.Network, "Received message from ", sender, " on channel ", channel);
 
-			bool isEncrypted = SecurityLayer.IsEncrypted(buffer);
-			SecurityLayer securityLayer;
+			bool isEncrypted = SecurityController.HasSecurityHeader(buffer);
+			SecurityController securityLayer;
 			if (isEncrypted)
 			{
-				if (activeLobby.SecurityLayers.TryGetValue(connection, out securityLayer))
+				if (activeLobby.SecurityControllers.TryGetValue(connection, out securityLayer))
 				{
-					if ((activeLobby.IsLobbyPeer() && !securityLayer.ServerDecrypt(ref buffer)) ||
-						(!activeLobby.IsLobbyPeer() && !securityLayer.ClientDecrypt(ref buffer)))
+					if ((activeLobby.IsLobbyPeer() && !securityLayer.TryDecryptPacket(ref buffer)) ||
+						(!activeLobby.IsLobbyPeer() && !securityLayer.TryDecryptWithSession(ref buffer)))
 					{
-						Log.Debug(LogFlags.Message | LogFlags.Security, "Dropping encrypted incoming message on connection ", connection, " since decryption failed");
+						Log.Debug(LogFlags.BadMessage | LogFlags.Security, "Dropping encrypted incoming message on connection ", connection, " since decryption failed");
 						return;
 					}
 				}
 				else
 				{
-					Log.Debug(LogFlags.Message | LogFlags.Security, "Dropping encrypted incoming message on connection ", connection, " since security has not been initialized");
+					Log.Debug(LogFlags.BadMessage | LogFlags.Security, "Dropping encrypted incoming message on connection ", connection, " since security has not been initialized");
 					return;
 				}
 			}
@@ -1471,7 +1471,7 @@ namespace uLobby
 		{
 			if (activeLobby.ConnectionStatus != LobbyConnectionStatus.Connecting)
 			{
-				Log.Warning(LogFlags.Message | activeLobby.CurrentLogFlags(), "Dropping connect response from lobby since already connected");
+				Log.Warning(LogFlags.BadMessage | activeLobby.CurrentLogFlags(), "Dropping connect response from lobby since already connected");
 				return;
 			}
 
@@ -1488,7 +1488,7 @@ namespace uLobby
 			}
 			SendMessages("OnConnected");
 
-			if (activeLobby.SecurityLayers.ContainsKey(activeLobby.Client.GetServerConnection()))
+			if (activeLobby.SecurityControllers.ContainsKey(activeLobby.Client.GetServerConnection()))
 			{
 				SendPeerSecurityInitialized(activeLobby.LocalPeer);
 			}
@@ -1500,7 +1500,7 @@ namespace uLobby
 
 			HandleFailedToConnect(error == "Invalid Password"
 				? LobbyConnectionError.InvalidPassword
-				: LobbyConnectionError.Rejected);
+				: LobbyConnectionError.ConnectionFailed);
 		}
 
 		private static void HandleFailedToConnect(LobbyConnectionError error)
@@ -1525,14 +1525,14 @@ namespace uLobby
 
 			// Initialize and enable security on the client side right away
 			Log.Info(LogFlags.Security, "Received security request from lobby, adding security layer");
-			SecurityLayer layer = new SecurityLayer(key);
-			activeLobby.SecurityLayers[activeLobby.Client.GetServerConnection()] = layer;
+			SecurityController layer = new SecurityController(key);
+			activeLobby.SecurityControllers[activeLobby.Client.GetServerConnection()] = layer;
 
 			Log.Info(LogFlags.Security, "Generating symmetric key of size ", activeLobby.SymmetricKeySize, " bits");
 			SymmetricKey symmetricKey = SymmetricKey.Generate(activeLobby.SymmetricKeySize);
 			SendInternalRpc(LobbyMessage.MessageType.SecurityResponse, activeLobby.Client.GetServerConnection(), new object[] { symmetricKey });
 
-			layer.Initialize(symmetricKey);
+			layer.EnableWithKey(symmetricKey);
 			if (activeLobby.ConnectionStatus == LobbyConnectionStatus.Connecting)
 			{
 				SendInternalRpc(LobbyMessage.MessageType.ConnectRequest, activeLobby.Client.GetServerConnection(), new object[] { activeLobby.PeerType });
@@ -1555,13 +1555,13 @@ namespace uLobby
 				Log.Warning(LogFlags.BadMessage, "ServerConnection is null.");
 				return;
 			}
-			if (!activeLobby.SecurityLayers.ContainsKey(activeLobby.Client.GetServerConnection()))
+			if (!activeLobby.SecurityControllers.ContainsKey(activeLobby.Client.GetServerConnection()))
 			{
-				Log.Warning(LogFlags.Message | activeLobby.CurrentLogFlags(), "Dropping security uninitialization request from lobby since security is not initialized");
+				Log.Warning(LogFlags.BadMessage | activeLobby.CurrentLogFlags(), "Dropping security uninitialization request from lobby since security is not initialized");
 				return;
 			}
 			Log.Info(LogFlags.Security, "Received security uninitialization request from lobby, removing security layer");
-			activeLobby.SecurityLayers.Remove(activeLobby.Client.GetServerConnection());
+			activeLobby.SecurityControllers.Remove(activeLobby.Client.GetServerConnection());
 			SendInternalRpc(LobbyMessage.MessageType.UnsecurityResponse, activeLobby.Client.GetServerConnection(), new object[0]);
 			SendPeerSecurityUninitialized(activeLobby.LocalPeer);
 		}
@@ -1595,7 +1595,7 @@ namespace uLobby
 				}
 				else if (!TryGetPeer(message.GetConnection(), out sender))
 				{
-					Log.Warning(LogFlags.Message | LogFlags.Lobby, " Can not found LobbyPeer on connection ", message.GetConnection());
+					Log.Warning(LogFlags.BadMessage | LogFlags.Lobby, " Can not found LobbyPeer on connection ", message.GetConnection());
 					return;
 				}
 
@@ -1604,15 +1604,15 @@ namespace uLobby
 				activeLobby.Metrics.rpcsReceived.Increment(1);
 				if (string.IsNullOrEmpty(message.GetRpcName()))
 				{
-					Log.Debug(LogFlags.Message | LogFlags.RPC, "Dropped unnamed RPC ", message);
+					Log.Debug(LogFlags.BadMessage | LogFlags.RPC, "Dropped unnamed RPC ", message);
 					activeLobby.Metrics.rpcsReceived.failed.Increment(1);
 					return;
 				}
 
-				RpcInvoker invoker = new RpcInvoker(activeLobby.Listeners.ToArray(), message.GetRpcName(), typeof(LobbyMessageInfo).TypeHandle);
+				RpcReceiver invoker = new RpcReceiver(activeLobby.Listeners.ToArray(), message.GetRpcName(), typeof(LobbyMessageInfo).TypeHandle);
 				try
 				{
-					invoker.Invoke(message.GetStream(), info);
+					invoker.InvokeRpc(message.GetStream(), info);
 				}
 				catch (Exception)
 				{
@@ -1667,7 +1667,7 @@ namespace uLobby
 				Database.Disconnect();
 			bool hadDefaultDatabase = activeLobby.IsDatabaseNodeAdded;
 			List<object> messageReceivers = activeLobby.Listeners;
-			List<ILobbySystem> lobbySystems = activeLobby.Systems;
+			List<ILifecycle> lobbySystems = activeLobby.Systems;
 			Config config = activeLobby.Settings;
 			activeLobby = new LobbyState();
 			activeLobby.Listeners = messageReceivers;
@@ -1684,8 +1684,8 @@ namespace uLobby
 
 		private static void AddPeer(LobbyPeer peer, NetConnection connection)
 		{
-			Assert.That(!activeLobby.PeerToConnection.ContainsKey(peer), "");
-			Assert.That(!activeLobby.ConnectionToPeer.ContainsKey(connection), "");
+			Check.Assertion(!activeLobby.PeerToConnection.ContainsKey(peer), "");
+			Check.Assertion(!activeLobby.ConnectionToPeer.ContainsKey(connection), "");
 			activeLobby.PeerToConnection[peer] = connection;
 			activeLobby.ConnectionToPeer[connection] = peer;
 		}
@@ -1790,13 +1790,11 @@ namespace uLobby
 
 			public Dictionary<NetConnection, LobbyPeer> ConnectionToPeer = new Dictionary<NetConnection, LobbyPeer>();
 
-			public Dictionary<NetConnection, SecurityLayer> SecurityLayers = new Dictionary<NetConnection, SecurityLayer>();
+			public Dictionary<NetConnection, SecurityController> SecurityControllers = new Dictionary<NetConnection, SecurityController>();
 
 			public List<object> Listeners = new List<object>();
 
-			public List<ILobbySystem> Systems = new List<ILobbySystem>();
-
-			public RpcRouter RpcRouter = new RpcRouter(false);
+			public List<ILifecycle> Systems = new List<ILifecycle>();
 
 			public int SymmetricKeySize = 128;
 
@@ -1858,7 +1856,7 @@ namespace uLobby
 
 			public uLink.NetworkEndPoint LocalEndPoint()
 			{
-				Assert.State(ActiveNetwork() != null && ActiveNetwork().GetListenPort() != -1, "Must be listening to get local endpoint");
+				Check.Verify(ActiveNetwork() != null && ActiveNetwork().GetListenPort() != -1, "Must be listening to get local endpoint");
 				return ActiveNetwork().socket.listenEndPoint;
 			}
 		}

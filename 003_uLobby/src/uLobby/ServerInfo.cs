@@ -140,7 +140,7 @@ namespace uLobby
 
         public override string ToString()
         {
-            return "Peer: " + this.peer + ", host: " + this.host + ", port: " + this.port + ", data: " + BinaryFormat.mq(this.RawData);
+            return "Peer: " + this.peer + ", host: " + this.host + ", port: " + this.port + ", data: " + BitConverter.ToString(this.RawData);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace uLobby
 		static ServerRegistry()
 		{
 			_state = new RegistryState();
-			BitStreamCodec.AddAndMakeArray<ServerInfo>(ServerInfo.Deserialze, ServerInfo.Serialize);
+			BitStreamCodec.AddAndMakeArray<ServerInfo>(ServerInfo.Deserialize, ServerInfo.Serialize);
 		}
 
 		void ILifecycle.Start()
@@ -106,10 +106,10 @@ namespace uLobby
 			public static void AddServer(LobbyPeer peer, string host, int port, byte[] data)
 			{
 				EnsureLobby("use this method");
-                Check.Argument.IsNotNull(peer, "peer");
-                Check.Argument.IsNotNull(host, "host");
-                Check.Argument.IsTrue(peer.type == LobbyPeerType.Server, "Only server peers can be added to the server registry");
-                Check.Argument.IsTrue(Lobby.IsPeerConnected(peer), "Peer must be connected to lobby to add it to the server registry");
+                Check.Argument(peer, "peer");
+                Check.Argument(host, "host");
+                Check.Argument(peer.type == LobbyPeerType.Server, "Only server peers can be added to the server registry");
+                Check.Argument(Lobby.IsPeerConnected(peer), "Peer must be connected to lobby to add it to the server registry");
 
                 // The total counts every attempt. Exactly one of successful or failed is also
                 // incremented, so total equals successful plus failed.
@@ -146,7 +146,7 @@ namespace uLobby
 			public static void RemoveServer(LobbyPeer peer)
 			{
 				EnsureLobby("use this method");
-                Check.Argument.IsNotNull(peer, "peer");
+                Check.Argument(peer, "peer");
                 
                 ServerRegistry._state.statistics2.serverRemoves.Increment(1);
 
@@ -179,8 +179,8 @@ namespace uLobby
 			public static void UpdateServerData(LobbyPeer peer, byte[] data)
 			{
 				EnsureLobby("use this method");
-                Check.Argument.IsNotNull(peer, "peer");
-                Check.Argument.IsNotNull(data, "data");
+                Check.Argument(peer, "peer");
+                Check.Argument(data, "data");
 
                 ServerRegistry._state.statistics2.serverDataUpdates.Increment(1);
 
@@ -191,7 +191,7 @@ namespace uLobby
 
 					ServerRegistry._state.statistics2.serverDataUpdates.successful.Increment(1);
 
-					ServerRegistry._state.servers[index].appData = data;
+					ServerRegistry._state.servers[index].RawData = data;
 
 					// Mirrors look up the server by this index and not by peer, so list order must
 					// match.
@@ -216,7 +216,7 @@ namespace uLobby
 		public static void AddServer(string host, int port, params object[] data)
 		{
 			EnsureServer("add server to the server registry");
-            Check.Argument.IsNotNull(host, "host");
+            Check.Argument(host, "host");
             
             AddServerInternal(host, port, data);
 		}
@@ -233,10 +233,10 @@ namespace uLobby
 
 		static void AddServerInternal(string ipAddress, int port, object[] data)
 		{
-            Check.Argument.IsNotNull(data, "data");
+            Check.Argument(data, "data");
 
 			// An empty array is sent as zero bytes instead of being serialized.
-			byte[] serializedData = (data != null && data.Length > 0) ? Utility.Serialize(data) : new byte[0];
+			byte[] serializedData = (data != null && data.Length > 0) ? Common.SerializeAccountData(data) : new byte[0];
 
 			if (ipAddress != null)
 				Lobby.RPC("_RPCServerRegistryAddServer", Lobby.lobby, ipAddress, port, serializedData);
@@ -258,17 +258,17 @@ namespace uLobby
 		public static void UpdateServerData(params object[] data)
 		{
 			EnsureServer("update data");
-            Check.Argument.IsNotNull(data, "data");
-			Check.Argument.IsTrue(data.Length > 0, "Data cannot be empty");
+            Check.Argument(data, "data");
+			Check.Argument(data.Length > 0, "Data cannot be empty");
 
-			Lobby.RPC("_RPCServerRegistryUpdateServerData", Lobby.lobby, Utility.Serialize(data));
+			Lobby.RPC("_RPCServerRegistryUpdateServerData", Lobby.lobby, Common.SerializeAccountData(data));
 		}
 		
 		public static IEnumerable<ServerInfo> GetServers()
 		{
 			// Returns the live list, not a copy. It changes when add, remove and update RPCs
 			// arrive.
-			Check.Argument.IsTrue(Lobby.isConnected, "Must be connected to lobby to get servers");
+			Check.Argument(Lobby.isConnected, "Must be connected to lobby to get servers");
 
 			if (_state.servers == null)
 				return new List<ServerInfo>();
@@ -313,7 +313,7 @@ namespace uLobby
 
 			Log.Debug(LogFlags.ServerRegistry, "Data for server ", server, " updated");
 
-			server.appData = data;
+			server.RawData = data;
 
 			if (_OnServerDataUpdated != null)
 				_OnServerDataUpdated(server);
@@ -322,7 +322,7 @@ namespace uLobby
 		[RPC]
 		protected static void _RPCOnServerListUpdated(ServerInfo[] servers, bool dummy)
 		{
-			Log.Debug(LogFlags.ServerRegistry, "Server list updated with ", Utility.EnumerateCount(servers.Length, "server"));
+			Log.Debug(LogFlags.ServerRegistry, "Server list updated with ", servers.Length.FormatUnit("server"));
 
             _state.servers = new List<ServerInfo>(servers);
 		}
@@ -333,7 +333,7 @@ namespace uLobby
 
 		static void EnsureServer(string message)
 		{
-			Check.Argument.IsTrue(Lobby.isConnected && Lobby.isServer, "Must be connected as server to " + message);
+			Check.Argument(Lobby.isConnected && Lobby.isServer, "Must be connected as server to " + message);
 		}
 
 		[RPC]
@@ -406,12 +406,12 @@ namespace uLobby
 		
 		static void EnsureAuthoritative()
 		{
-            Check.Argument.IsTrue(!Master.isAuthoritative, "Ignoring request since server registry is authoritative");
+            Check.Argument(!Master.isAuthoritative, "Ignoring request since server registry is authoritative");
 		}
 
         static void EnsureLobby(string message)
         {
-            Check.Argument.IsTrue(Lobby.isConnected && Lobby.isLobby, "Must be connected as lobby to " + message);
+            Check.Argument(Lobby.isConnected && Lobby.isLobby, "Must be connected as lobby to " + message);
         }
 
 		//

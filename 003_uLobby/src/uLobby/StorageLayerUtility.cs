@@ -59,21 +59,21 @@ namespace uLobby
         {
             public static void SetResult<T>(Request<T> request, T result)
             {
-                request.SetResult(result);
+                request.Complete(result);
             }
 
             public static void ThrowException(Request request, Exception exception)
             {
-                request.ThrowException(exception);
+                request.Complete(exception);
             }
 
             /// <summary>
             /// Forwards an error from otherRequest into thisRequest. The returned bool comes
-            /// straight from Request.PropagateException.
+            /// straight from Request.Fail.
             /// </summary>
             public static bool PropagateException(Request thisRequest, Request otherRequest)
             {
-                return thisRequest.PropagateException(otherRequest);
+                return otherRequest.Fail(thisRequest);
             }
         }
 

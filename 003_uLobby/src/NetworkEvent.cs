@@ -1,0 +1,15 @@
+/// <summary>
+/// What NetworkNode.ReadEvent hands out. Data, StatusChanged, DebugMessage and BadMessage are raised
+/// unless turned off; ConnectionApproval, ConnectionRejected and VerboseDebugMessage only when
+/// registered with RegisterCallback.
+/// </summary>
+internal enum NetworkEvent
+{
+    Data,
+    StatusChanged,
+    ConnectionApproval,
+    ConnectionRejected,
+    DebugMessage,
+    VerboseDebugMessage,
+    BadMessage
+}
