@@ -63,6 +63,10 @@ namespace uLink
             get { return buffer.ToArray(); }
         }
 
+        public int bytesRemaining {
+            get { return buffer.Count - readPosition; }
+        }
+
         #region Public reads and writes
 
         /// <summary>Writes by typeof(T); by the value's runtime type when typeof(T) has no encoding (object, interfaces, bases).</summary>

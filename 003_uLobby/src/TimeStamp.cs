@@ -24,6 +24,10 @@ internal struct TimeStamp {
         return a.milliseconds > b.milliseconds;
     }
 
+    public static bool operator <(TimeStamp a, TimeStamp b) {
+        return a.milliseconds < b.milliseconds;
+    }
+
     public static bool operator ==(TimeStamp a, TimeStamp b) {
         return a.milliseconds == b.milliseconds;
     }
