@@ -12,7 +12,7 @@ using System.Text;
 /// </summary>
 internal sealed class NetConnection {
     const int ModeCount = 32;
-    const int WindowSize = 512;
+    const int WindowSize = 128;
     const int UserHeaderSize = 4;
     const int FragmentHeaderSize = 10;
     const int SystemHeaderSize = 2;
@@ -249,7 +249,9 @@ internal sealed class NetConnection {
                 return;
             }
             Resend(now);
-            if(settings.GetTimeBetweenPings() > 0f && now - lastPingTime >= settings.GetTimeBetweenPings()) {
+            // A ping interval longer than the timeout would let a live but quiet connection time out.
+            double pingInterval = Math.Min(settings.GetTimeBetweenPings(), settings.GetTimeoutDelay() / 3f);
+            if(pingInterval > 0 && now - lastPingTime >= pingInterval) {
                 lastPingTime = now;
                 SendSystem(ConnectionMessageType.Ping, writer => writer.Write(now));
             }

@@ -173,7 +173,7 @@ internal abstract class NetworkNode : IDisposable {
         }
     }
 
-    internal static bool IsKnownPacketType(byte type) {
+    static bool IsKnownPacketType(byte type) {
         return type == (byte)PacketType.User || type == (byte)PacketType.UserFragmented || type == (byte)PacketType.Acknowledge || type == (byte)PacketType.System;
     }
 

@@ -334,6 +334,18 @@ namespace uLobby
 
             private static IEnumerator RegisterAccountImpl(string name, string password, byte[] data, Request<Account> request)
             {
+                // A caller's storage can only fail with AccountError.Unknown, so a taken name is found here
+                Request<AccountRecord> nameRequest = Request.Create<Request<AccountRecord>>(r => Lobby.AccountOperations.GetAccountRecordCoroutine(name, r), null);
+                yield return nameRequest.WaitUntilDone();
+                if (!IsMissingAccount(nameRequest) && nameRequest.Fail(request))
+                    yield break;
+
+                if (nameRequest.isSuccessful && nameRequest.result != null)
+                {
+                    Fail(request, AccountError.NameAlreadyRegistered, "Failed registering account, since account name " + name + " is already registered");
+                    yield break;
+                }
+
                 Request<AccountID> idRequest = Request.Create<Request<AccountID>>(r => Lobby.AccountOperations.GetNewAccountIDCoroutine(r), null);
                 yield return idRequest.WaitUntilDone();
                 if (idRequest.Fail(request))

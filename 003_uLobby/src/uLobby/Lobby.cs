@@ -365,7 +365,7 @@ namespace uLobby
 			Check.Verify(activeLobby.ConnectionStatus == LobbyConnectionStatus.Disconnected, "Must be disconnected when initializing lobby");
 
 			bool isDefaultDatabase = false;
-			if (activeLobby.IsDatabaseEnabled && StorageManager == null)
+			if (activeLobby.IsDatabaseEnabled && (StorageManager == null || StorageManager is RiakDatabaseManager))
 			{
 				isDefaultDatabase = true;
 				FriendOperations = new RiakFriendOperations();
