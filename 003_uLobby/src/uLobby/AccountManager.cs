@@ -218,7 +218,6 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnAccountRegistered(Account account)
         {
-            VerifyFromLobby();
             Log.Info(LogFlags.Account, "Account registered: ", account);
 
             if (OnAccountRegistered != null)
@@ -228,7 +227,6 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnRegisterFailed(string name, AccountError error)
         {
-            VerifyFromLobby();
             Log.Info(LogFlags.Account, "Failed registering account ", name, ", error: ", error);
 
             if (OnRegisterFailed != null)
@@ -238,7 +236,6 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnAccountLoggedIn(Account account)
         {
-            VerifyFromLobby();
             Log.Info(LogFlags.Account, "Logged in to account ", account);
             _state.LoggedInAccount = account;
 
@@ -249,7 +246,6 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnLogInFailed(string name, AccountError error)
         {
-            VerifyFromLobby();
             Log.Info(LogFlags.Account, "Failed logging in to account ", name, ", error: ", error);
 
             if (OnLogInFailed != null)
@@ -259,7 +255,6 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnAccountLoggedOut(Account account)
         {
-            VerifyFromLobby();
             Log.Info(LogFlags.Account, "Logged out of account ", account);
             _state.LoggedInAccount = null;
 
@@ -270,7 +265,6 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnLogOutFailed(AccountError error)
         {
-            VerifyFromLobby();
             Log.Info(LogFlags.Account, "Failed logging out, error: ", error);
 
             if (OnLogOutFailed != null)
@@ -280,7 +274,6 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnAccountUpdated(Account account)
         {
-            VerifyFromLobby();
             Log.Info(LogFlags.Account, "Account updated: ", account);
             if (_state.LoggedInAccount == account)
                 _state.LoggedInAccount = account;
@@ -292,7 +285,6 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnUpdateFailed(AccountError error)
         {
-            VerifyFromLobby();
             Log.Info(LogFlags.Account, "Failed updating account, error: ", error);
 
             if (OnUpdateFailed != null)
@@ -710,11 +702,6 @@ namespace uLobby
         private static void VerifyPeer(string action)
         {
             Check.Verify(Lobby.isConnected && (Lobby.isServer || Lobby.isClient), "Must be connected as server or client to " + action);
-        }
-
-        private static void VerifyFromLobby()
-        {
-            Check.Verify(!Lobby.isLobby, "Ignoring account result RPC on the lobby");
         }
 
         private static void VerifyLobby(string action)
