@@ -1,12 +1,10 @@
 using System;
-using System.Linq;
 using System.Security.Cryptography;
 
 namespace uLobby
 {
     /// <summary>
-    /// An RSA private key. Its text is PEM (PKCS#8), so ToString reveals the key; keys are equal
-    /// when their key bytes are.
+    /// An RSA private key. Its text is PEM (PKCS#8), so ToString reveals the key.
     /// </summary>
     public class PrivateKey
     {
@@ -68,34 +66,7 @@ namespace uLobby
             }
         }
 
-        #region Operators
-
-        public static bool operator ==(PrivateKey key1, PrivateKey key2)
-        {
-            return ReferenceEquals(key1, null) ? ReferenceEquals(key2, null) : key1.Equals(key2);
-        }
-
-        public static bool operator !=(PrivateKey key1, PrivateKey key2)
-        {
-            return !(key1 == key2);
-        }
-
-        #endregion
-
         #region Object explicit implementation
-
-        public override bool Equals(object obj)
-        {
-            PrivateKey other = obj as PrivateKey;
-            return !ReferenceEquals(other, null) && _keyBytes.SequenceEqual(other._keyBytes);
-        }
-
-        public override int GetHashCode()
-        {
-            HashCode hash = new HashCode();
-            hash.AddBytes(_keyBytes);
-            return hash.ToHashCode();
-        }
 
         public override string ToString()
         {
