@@ -1,7 +1,7 @@
 namespace uLobby
 {
     /// <summary>
-    /// Chat placeholder: the lobby initializes it, and nothing sends or shows chat.
+    /// The lobby initializes the chat manager at start; nothing sends or shows chat.
     /// </summary>
     internal static class ChatManager
     {
