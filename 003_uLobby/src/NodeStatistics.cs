@@ -1,3 +1,5 @@
+using System;
+
 /// <summary>
 /// A node's traffic: the totals of its connections' ConnectionStatistics, closed connections included.
 /// </summary>
@@ -13,33 +15,25 @@ internal sealed class NodeStatistics {
     }
 
     public long GetBytesSent() {
-        long total = closedBytesSent;
-        foreach(NetConnection connection in node.connections.Values) {
-            total += connection.Statistics.GetSentBytes(true);
-        }
-        return total;
+        return closedBytesSent + Sum(statistics => statistics.GetSentBytes(true));
     }
 
     public long GetBytesReceived() {
-        long total = closedBytesReceived;
-        foreach(NetConnection connection in node.connections.Values) {
-            total += connection.Statistics.GetReceivedBytes(true);
-        }
-        return total;
+        return closedBytesReceived + Sum(statistics => statistics.GetReceivedBytes(true));
     }
 
     public long GetPacketsSent() {
-        long total = closedPacketsSent;
-        foreach(NetConnection connection in node.connections.Values) {
-            total += connection.Statistics.GetSentCount(true);
-        }
-        return total;
+        return closedPacketsSent + Sum(statistics => statistics.GetSentCount(true));
     }
 
     public long GetPacketsReceived() {
-        long total = closedPacketsReceived;
+        return closedPacketsReceived + Sum(statistics => statistics.GetReceivedCount(true));
+    }
+
+    long Sum(Func<ConnectionStatistics, long> count) {
+        long total = 0;
         foreach(NetConnection connection in node.connections.Values) {
-            total += connection.Statistics.GetReceivedCount(true);
+            total += count(connection.Statistics);
         }
         return total;
     }
