@@ -191,6 +191,7 @@ namespace uLobby.Tests
             AccountUpdate update = new AccountUpdate();
             update.password = password;
             update.data = new object[] { level, colour };
+            Assert.DoesNotContain(password, update.ToString());
             AccountManager.UpdateAccount(update);
         }
 

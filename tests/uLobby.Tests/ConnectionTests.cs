@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Xunit;
 using R = uLobby.Tests.ConnectionRemote;
 
@@ -58,12 +59,15 @@ namespace uLobby.Tests
                 Do(wrong, nameof(R.Connect), port, "Secret", false);
                 Do(none, nameof(R.Connect), port, "", true);
                 Do(lost, nameof(R.Connect), ((IPEndPoint)silent.Client.LocalEndPoint).Port, "secret", false);
+                int[] ports = { (int)Do(wrong, nameof(R.LocalPort)), (int)Do(lost, nameof(R.LocalPort)) };
                 PeerContext.RunUntil(() => wrong.Saw("uLobby_OnFailedToConnect InvalidPassword") && none.Saw("FailedToConnect InvalidPassword")
                     && lost.Saw("uLobby_OnFailedToConnect ConnectionTimeout"), 10, lobby, wrong, none, lost);
                 int connects = 0;
                 for (IPEndPoint sender = null; silent.Available > 0; )
                     connects += silent.Receive(ref sender)[1] == (byte)ConnectionMessageType.Connect ? 1 : 0;
                 Assert.Equal(4, connects); // the first try and Lobby.config.handshakeRetriesMaxCount (3, Remote.Init) more
+                foreach (int closed in ports)
+                    new UdpClient(new IPEndPoint(IPAddress.Any, closed)).Dispose();   // the failed peers' sockets are released
             }
             Assert.Equal("||False False|0 0 0", Peers(lobby));
             PeerContext.Quit(wrong, none, lost, lobby);
@@ -154,6 +158,12 @@ namespace uLobby.Tests
         {
             Listen();
             return (asServer ? Lobby.ConnectAsServer(new uLink.NetworkEndPoint(IPAddress.Loopback, port), password) : Lobby.ConnectAsClient("127.0.0.1", port, password)).ToString();
+        }
+
+        /// <summary>The port of a connecting peer's socket.</summary>
+        public static int LocalPort()
+        {
+            return ((Lobby.LobbyState)typeof(Lobby).GetField("activeLobby", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Client.GetListenPort();
         }
 
         /// <summary>"servers|clients|are Server 1, Client 2 connected|peers servers clients" on the lobby.</summary>

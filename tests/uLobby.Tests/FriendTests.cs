@@ -23,10 +23,10 @@ namespace uLobby.Tests
             Assert.Equal(new[] { "friend anna online" }, List(b));
 
             b.Call(typeof(FriendPeer), nameof(FriendPeer.LogOut));
-            PeerContext.RunUntil(() => a.Saw("FriendLoggedOut bert"), 10, lobby, a, b);
+            PeerContext.RunUntil(() => a.Saw("FriendLoggedOut bert, list: friend bert offline"), 10, lobby, a, b);
             Assert.Equal(new[] { "friend bert offline" }, List(a));
             b.Call(typeof(FriendPeer), nameof(FriendPeer.LogIn), "bert");
-            PeerContext.RunUntil(() => a.Saw("FriendLoggedIn bert") && b.Saw("FriendListLoaded 1 0"), 10, lobby, a, b);
+            PeerContext.RunUntil(() => a.Saw("FriendLoggedIn bert, list: friend bert online") && b.Saw("FriendListLoaded 1 0"), 10, lobby, a, b);
             Assert.Equal(new[] { "friend bert online" }, List(a));
             Assert.Equal(new[] { "friend anna online" }, List(b));
             PeerContext.Quit(a, b, lobby);
@@ -70,7 +70,7 @@ namespace uLobby.Tests
             PeerContext.RunUntil(() => a.Saw("FriendAdded bert"), 10, lobby, a, b);
             Assert.Equal(new[] { "friend bert online" }, List(a));
             PeerContext.Quit(b);
-            PeerContext.RunUntil(() => a.Saw("FriendLoggedOut bert"), 10, lobby, a);
+            PeerContext.RunUntil(() => a.Saw("FriendLoggedOut bert, list: friend bert offline"), 10, lobby, a);
             Assert.Equal(new[] { "friend bert offline" }, List(a));
 
             a.Call(typeof(FriendPeer), nameof(FriendPeer.LogOut));
@@ -80,7 +80,7 @@ namespace uLobby.Tests
             Assert.Equal(new[] { "friend bert offline" }, List(a));
             PeerContext b2 = new PeerContext("b2");
             Join(lobby, b2, port, "bert", false);
-            PeerContext.RunUntil(() => a.Saw("FriendLoggedIn bert"), 10, lobby, a, b2);
+            PeerContext.RunUntil(() => a.Saw("FriendLoggedIn bert, list: friend bert online"), 10, lobby, a, b2);
             Assert.Equal(new[] { "friend bert online" }, List(a));
             PeerContext.Quit(a, b2, lobby);
         }
@@ -162,8 +162,8 @@ namespace uLobby.Tests
             FriendManager.OnFriendListLoaded += list => Remote.Add("FriendListLoaded " + list.GetFriends().Count() + " " + list.GetReceivedFriendInvitations().Count());
             FriendManager.OnFriendAdded += friend => Remote.Add("FriendAdded " + friend.name);
             FriendManager.OnFriendRemoved += friend => Remote.Add("FriendRemoved " + friend.name);
-            FriendManager.OnFriendLoggedIn += friend => Remote.Add("FriendLoggedIn " + friend.name);
-            FriendManager.OnFriendLoggedOut += friend => Remote.Add("FriendLoggedOut " + friend.name);
+            FriendManager.OnFriendLoggedIn += friend => Remote.Add("FriendLoggedIn " + friend.name + ", list: " + string.Join(", ", List()));
+            FriendManager.OnFriendLoggedOut += friend => Remote.Add("FriendLoggedOut " + friend.name + ", list: " + string.Join(", ", List()));
             FriendManager.OnFriendInvitationReceived += i => { last = i; Remote.Add("InvitationReceived " + Names(i)); };
             FriendManager.OnFriendInvitationAccepted += i => Remote.Add("InvitationAccepted " + Names(i));
             FriendManager.OnFriendInvitationDeclined += i => Remote.Add("InvitationDeclined " + Names(i));

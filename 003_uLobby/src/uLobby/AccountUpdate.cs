@@ -76,8 +76,7 @@ public struct AccountUpdate
 
     public override string ToString()
     {
-        // Prints the new password in plain text when one is set.
-        return "AccountUpdate {password: " + (hasPassword ? newPassword : "<unchanged>") +
+        return "AccountUpdate {password: " + (hasPassword ? "<changed>" : "<unchanged>") +
                ", data: " + (hasData ? Common.DeserializeAccountData(dataBytes).FormatEnumeration() : "<unchanged>") + "}";
     }
 

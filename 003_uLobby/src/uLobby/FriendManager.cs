@@ -302,6 +302,8 @@ namespace uLobby
         [RPC]
         protected static void _RPCOnFriendStatusChanged(FriendInfo friendInfo)
         {
+            _state.FriendListRecord.UpdateFriend(friendInfo);
+
             if (friendInfo.isOnline)
             {
                 Log.Info(LogFlags.Friend, "Friend logged in: ", ToString(friendInfo.account));
@@ -316,8 +318,6 @@ namespace uLobby
                 if (OnFriendLoggedOut != null)
                     OnFriendLoggedOut(friendInfo.account);
             }
-
-            _state.FriendListRecord.UpdateFriend(friendInfo);
         }
 
         /// <summary>

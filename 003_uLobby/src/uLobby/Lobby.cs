@@ -1663,6 +1663,8 @@ namespace uLobby
 		private static void ResetLobby()
 		{
 			StopSystems();
+			if (activeLobby.ActiveNetwork() != null)
+				activeLobby.ActiveNetwork().Dispose();
 			if (activeLobby.IsDatabaseEnabled && Database.isConnected)
 				Database.Disconnect();
 			bool hadDefaultDatabase = activeLobby.IsDatabaseNodeAdded;
