@@ -57,6 +57,8 @@ namespace uLobby.Tests
 
             stranger.Call(typeof(SecureRemote), nameof(SecureRemote.Connect), port, otherKey, 128);
             PeerContext.RunUntil(() => stranger.Saw("FailedToConnect RSAPublicKeyMismatch"), 10, lobby, stranger);
+            stranger.Call(typeof(Remote), nameof(Remote.ConnectClient), port, "");   // a retry still checks the key it was given
+            PeerContext.RunUntil(() => Lines(stranger).Count(line => line == "FailedToConnect RSAPublicKeyMismatch") == 2, 10, lobby, stranger);
 
             Assert.Throws<ArgumentException>(() => client.Call(typeof(SecureRemote), nameof(SecureRemote.Connect), port, SecureRemote.PublicKeyText(key), 100));
             client.Call(typeof(SecureRemote), nameof(SecureRemote.Connect), port, SecureRemote.PublicKeyText(key), 192);

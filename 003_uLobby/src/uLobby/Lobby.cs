@@ -1671,12 +1671,19 @@ namespace uLobby
 			List<object> messageReceivers = activeLobby.Listeners;
 			List<ILifecycle> lobbySystems = activeLobby.Systems;
 			Config config = activeLobby.Settings;
+			LobbyState previous = activeLobby;
 			activeLobby = new LobbyState();
 			activeLobby.Listeners = messageReceivers;
 			activeLobby.Systems = lobbySystems;
 			activeLobby.Settings = config;
 			config.owner = activeLobby;
 			activeLobby.IsDatabaseNodeAdded = hadDefaultDatabase;
+			activeLobby.Password = previous.Password;
+			activeLobby.PasswordHash = previous.PasswordHash;
+			activeLobby.LobbyPrivateKey = previous.LobbyPrivateKey;
+			activeLobby.RequiresSecurity = previous.RequiresSecurity;
+			activeLobby.LobbyPublicKey = previous.LobbyPublicKey;
+			activeLobby.SymmetricKeySize = previous.SymmetricKeySize;
 		}
 
 		private static bool TryGetPeer(NetConnection connection, out LobbyPeer peer)
