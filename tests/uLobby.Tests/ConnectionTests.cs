@@ -18,6 +18,7 @@ namespace uLobby.Tests
             PeerContext lobby = new PeerContext("lobby"), server = new PeerContext("server"), client = new PeerContext("client");
             int port = (int)Do(lobby, nameof(R.StartLobby), "secret");
             Assert.True(lobby.Saw("LobbyInitialized") && lobby.Saw("uLobby_OnLobbyInitialized"));
+            Assert.False((bool)Do(lobby, nameof(R.DatabaseConnected)));
             Assert.Equal("NoError", (string)Do(server, nameof(R.Connect), port, "secret", true));
             Assert.Equal("NoError", (string)Do(client, nameof(R.Connect), port, "secret", false));
             PeerContext.RunUntil(() => server.Saw("uLobby_OnConnected") && client.Saw("uLobby_OnConnected"), 10, lobby, server, client);
@@ -37,7 +38,7 @@ namespace uLobby.Tests
             Assert.True(lobby.Saw(told + "Client 2") && lobby.Saw(told + "Server 1") && lobby.Saw("Later begun"));
             long[] after = (long[])Do(lobby, nameof(R.Traffic));
             Assert.All(Enumerable.Range(0, 4), i => Assert.True(after[i] > before[i], "traffic counter " + i));
-            Assert.Equal(new long[] { 3, 4 }, new[] { after[4] - before[4], after[5] - before[5] });
+            Assert.Equal(new long[] { 3, 4, 3 }, new[] { after[4] - before[4], after[5] - before[5], after[6] - before[6] });   // "Nobody" has no receiver
 
             // Told disconnects come at once; a peer not told would wait for its 2 s timeout (Remote.Init).
             Do(client, nameof(R.Disconnect), -1);
@@ -160,6 +161,11 @@ namespace uLobby.Tests
             return (asServer ? Lobby.ConnectAsServer(new uLink.NetworkEndPoint(IPAddress.Loopback, port), password) : Lobby.ConnectAsClient("127.0.0.1", port, password)).ToString();
         }
 
+        public static bool DatabaseConnected()
+        {
+            return Lobby.isConnectedToDatabase;
+        }
+
         /// <summary>The port of a connecting peer's socket.</summary>
         public static int LocalPort()
         {
@@ -178,7 +184,7 @@ namespace uLobby.Tests
         public static long[] Traffic()
         {
             Lobby.Statistics statistics = Lobby.statistics;
-            return new long[] { statistics.bytesSent, statistics.bytesReceived, statistics.packetsSent, statistics.packetsReceived, statistics.rpcsSent, statistics.rpcsReceived };
+            return new long[] { statistics.bytesSent, statistics.bytesReceived, statistics.packetsSent, statistics.packetsReceived, statistics.rpcsSent, statistics.rpcsReceived, statistics.rpcsReceived.successful };
         }
 
         /// <summary>The RPC from a peer to the lobby, or from the lobby to the peers with those ids.</summary>

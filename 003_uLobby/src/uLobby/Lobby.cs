@@ -289,7 +289,7 @@ namespace uLobby
 
 		public static bool isConnectedToDatabase
 		{
-			get { return StorageManager.isReadyToUse; }
+			get { return StorageManager != null && StorageManager.isReadyToUse; }
 		}
 
 		internal static bool IsDatabaseReady()
@@ -1612,7 +1612,11 @@ namespace uLobby
 				RpcReceiver invoker = new RpcReceiver(activeLobby.Listeners.ToArray(), message.GetRpcName(), typeof(LobbyMessageInfo).TypeHandle);
 				try
 				{
-					invoker.InvokeRpc(message.GetStream(), info);
+					if (!invoker.InvokeRpc(message.GetStream(), info))
+					{
+						activeLobby.Metrics.rpcsReceived.failed.Increment(1);
+						return;
+					}
 				}
 				catch (Exception)
 				{
