@@ -2,8 +2,6 @@ using System;
 using System.Security;
 using uLink;
 using uLobby;
-using BitStream_0 = uLink.BitStream;
-using uBitStream_0 = uGameDB.BitStream;
 
 namespace uLobby
 {
@@ -17,22 +15,22 @@ namespace uLobby
 
 		private byte[] rawData;
 
-		private string __name;
+		private string _name;
 
-		private AccountID __id;
+		private AccountID _id;
 
 		public string name
 		{
 			get
 			{
-				return __name;
+				return _name;
 			}
 		}
 
 		private void SetName(string value)
 		{
 
-			__name = value;
+			_name = value;
 
 		}
 
@@ -40,14 +38,14 @@ namespace uLobby
 		{
 			get
 			{
-				return __id;
+				return _id;
 			}
 		}
 
 		private void SetId(AccountID value)
 		{
 
-			__id = value;
+			_id = value;
 
 		}
 
@@ -59,13 +57,13 @@ namespace uLobby
 			this.rawData = data;
 		}
 
-		public BitStream_0 data
+		public BitStream data
 		{
 			get
 			{
 				// Each call wraps rawData in a new stream, so separate readers never share stream
 				// state.
-				return new BitStream_0(this.rawData, true);
+				return new BitStream(this.rawData, true);
 			}
 		}
 
@@ -79,31 +77,31 @@ namespace uLobby
 		{
 		}
 
-		internal static object ReadAccount(BitStream_0 stream, object[] args)
+		internal static object ReadAccount(BitStream stream, object[] args)
 		{
 			// C# evaluates arguments left to right, so this reads name, id, data in the order the
 			// writers emit them. Both read and write pairs must keep this order.
-			return new Account(stream.ReadString(), stream.Read<AccountID>(new object[0]), stream.Read<byte[]>(new object[0]));
+			return new Account(stream.ReadString(), stream.Read<AccountID>(), stream.Read<byte[]>());
 		}
 
-		internal static void WriteAccount(BitStream_0 stream, object value, object[] args)
+		internal static void WriteAccount(BitStream stream, object value, object[] args)
 		{
 			Account o = (Account)value;
-			stream.Write<string>(o.name, new object[0]);
-			stream.Write<AccountID>(o.id, new object[0]);
-			stream.Write<byte[]>(o.rawData, new object[0]);
+			stream.Write(o.name);
+			stream.Write(o.id);
+			stream.Write(o.rawData);
 		}
-		internal static object ReadAccountForGameDB(uBitStream_0 stream, object[] args)
+		internal static object ReadAccountForGameDB(uGameDB.BitStream stream, object[] args)
 		{
-			return new Account(stream.ReadString(), stream.Read<AccountID>(new object[0]), stream.Read<byte[]>(new object[0]));
+			return new Account(stream.ReadString(), stream.Read<AccountID>(), stream.Read<byte[]>());
 		}
 
-		internal static void WriteAccountForGameDB(uBitStream_0 stream, object value, object[] args)
+		internal static void WriteAccountForGameDB(uGameDB.BitStream stream, object value, object[] args)
 		{
 			Account o = (Account)value;
-			stream.Write<string>(o.name, new object[0]);
-			stream.Write<AccountID>(o.id, new object[0]);
-			stream.Write<byte[]>(o.rawData, new object[0]);
+			stream.Write(o.name);
+			stream.Write(o.id);
+			stream.Write(o.rawData);
 		}
 		public static bool operator ==(Account a1, Account a2)
 		{
@@ -123,14 +121,14 @@ namespace uLobby
 		public override bool Equals(object o)
 		{
 			// The exact type check means a subclass instance never equals an Account.
-			if (object.ReferenceEquals(o, null) || ((object)(o)).GetType() != ((object)(this)).GetType())
+			if (object.ReferenceEquals(o, null) || o.GetType() != this.GetType())
 			{
 
 				return false;
 			}
 			else
 			{
-				return this.id == ((Account)(o)).id;
+				return this.id == ((Account)o).id;
 			}
 		}
 

@@ -2,8 +2,6 @@ using System;
 using System.Security;
 using uGameDB;
 using uLink;
-using BitStream_0 = uLink.BitStream;
-using uBitStream_0 = uGameDB.BitStream;
 
 namespace uLobby
 {
@@ -14,7 +12,7 @@ namespace uLobby
 	public class AccountID : IAccount
 	{
 
-		private string __value;
+		private string _value;
 
 		public AccountID(string value)
 		{
@@ -22,38 +20,38 @@ namespace uLobby
 			this.SetValue(value);
 		}
 
-		internal static void WriteAccountId(BitStream_0 stream, object value, object[] args)
+		internal static void WriteAccountId(uLink.BitStream stream, object value, object[] args)
 		{
-			stream.Write<string>(((AccountID)value).value, new object[0]);
+			stream.Write(((AccountID)value).value);
 		}
-		internal static object ReadAccountId(BitStream_0 stream, object[] args)
+		internal static object ReadAccountId(uLink.BitStream stream, object[] args)
 		{
 			// Reading goes through the public constructor, so a deserialized id gets the same
 			// argument check as one built in code.
-			return new AccountID(stream.Read<string>(new object[0]));
+			return new AccountID(stream.Read<string>());
 		}
 
-		internal static void WriteAccountIdForGameDB(uBitStream_0 stream, object value, object[] args)
+		internal static void WriteAccountIdForGameDB(uGameDB.BitStream stream, object value, object[] args)
 		{
-			stream.Write<string>(((AccountID)value).value, new object[0]);
+			stream.Write(((AccountID)value).value);
 		}
-		internal static object ReadAccountIdForGameDB(uBitStream_0 stream, object[] args)
+		internal static object ReadAccountIdForGameDB(uGameDB.BitStream stream, object[] args)
 		{
-			return new AccountID(stream.Read<string>(new object[0]));
+			return new AccountID(stream.Read<string>());
 		}
 
 		public string value
 		{
 			get
 			{
-				return __value;
+				return _value;
 			}
 		}
 
 		private void SetValue(string value)
 		{
 
-			__value = value;
+			_value = value;
 
 		}
 
@@ -84,14 +82,14 @@ namespace uLobby
 
 		public override bool Equals(object o)
 		{
-			if (object.ReferenceEquals(o, null) || ((object)(o)).GetType() != ((object)(this)).GetType())
+			if (object.ReferenceEquals(o, null) || o.GetType() != this.GetType())
 			{
 
 				return false;
 			}
 			else
 			{
-				return this.value == ((AccountID)(o)).value;
+				return this.value == ((AccountID)o).value;
 			}
 		}
 

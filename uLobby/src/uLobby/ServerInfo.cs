@@ -78,16 +78,16 @@ namespace uLobby
         {
             // Fields are read in the order Serialize writes them: peer, host, port, then raw data.
             // Changing either side alone breaks the wire format.
-            return new ServerInfo(stream.Read<LobbyPeer>(new object[0]), stream.ReadString(), stream.ReadInt32(), stream.Read<byte[]>(new object[0]));
+            return new ServerInfo(stream.Read<LobbyPeer>(), stream.ReadString(), stream.ReadInt32(), stream.Read<byte[]>());
         }
 
         internal static void Serialize(BitStream stream, object value, object[] codecOptions)
         {
             ServerInfo serverInfo = (ServerInfo)value;
-            stream.Write<LobbyPeer>(serverInfo.peer, new object[0]);
-            stream.Write<string>(serverInfo.host, new object[0]);
-            stream.Write<int>(serverInfo.port, new object[0]);
-            stream.Write<byte[]>(serverInfo.RawData, new object[0]);
+            stream.Write(serverInfo.peer);
+            stream.Write(serverInfo.host);
+            stream.Write(serverInfo.port);
+            stream.Write(serverInfo.RawData);
         }
 
         internal ServerInfo(LobbyPeer peer, string host, int port, byte[] rawData)
