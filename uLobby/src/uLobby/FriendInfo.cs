@@ -64,7 +64,7 @@ public class FriendInfo
     /// Database form carries only the account, so a loaded FriendInfo is always offline until
     /// SetOnline is called.
     /// </summary>
-    internal static object Deserialize2(uGameDB.BitStream stream, params object[] context)
+    internal static object DeserializeForGameDB(uGameDB.BitStream stream, params object[] context)
     {
         var account = stream.Read<Account>();
 
@@ -72,9 +72,9 @@ public class FriendInfo
     }
 
     /// <summary>
-    /// Writes only the account; isOnline is dropped, matching Deserialize2.
+    /// Writes only the account; isOnline is dropped, matching DeserializeForGameDB.
     /// </summary>
-    internal static void Serialize2(uGameDB.BitStream stream, object instance, params object[] context)
+    internal static void SerializeForGameDB(uGameDB.BitStream stream, object instance, params object[] context)
 	{
         var fi = (FriendInfo) instance;
 

@@ -70,7 +70,7 @@ public class FriendInvitation
     /// <summary>
     /// Database form, in the same order as the network form.
     /// </summary>
-    internal static object Deserialize2(uGameDB.BitStream stream, params object[] context)
+    internal static object DeserializeForGameDB(uGameDB.BitStream stream, params object[] context)
     {
         var inviter   = stream.Read<Account>();
         var recipient = stream.Read<Account>();
@@ -78,7 +78,7 @@ public class FriendInvitation
         return new FriendInvitation(inviter, recipient);
     }
 
-    internal static void Serialize2(uGameDB.BitStream stream, object instance, params object[] context)
+    internal static void SerializeForGameDB(uGameDB.BitStream stream, object instance, params object[] context)
     {
         var invitation = (FriendInvitation) instance;
 

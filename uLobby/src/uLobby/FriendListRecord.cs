@@ -77,7 +77,7 @@ public class FriendListRecord
     /// <summary>
     /// Database form stores only the IDs, so reading it back always yields placeholders.
     /// </summary>
-    internal static void Serialize2(uGameDB.BitStream stream, object instance, params object[] context)
+    internal static void SerializeForGameDB(uGameDB.BitStream stream, object instance, params object[] context)
     {
         var friendListRecord = (FriendListRecord)instance;
         stream.Write(friendListRecord._friends      .Keys.ToArray());
@@ -88,7 +88,7 @@ public class FriendListRecord
     /// Both arrays go to the IAccount/AccountID overload, so every entry starts as a null
     /// placeholder.
     /// </summary>
-    internal static object Deserialize2(uGameDB.BitStream stream, params object[] context)
+    internal static object DeserializeForGameDB(uGameDB.BitStream stream, params object[] context)
     {
         return new FriendListRecord(
             stream.Read<AccountID[]>() ,

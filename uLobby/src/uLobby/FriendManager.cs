@@ -61,9 +61,9 @@ namespace uLobby
             uLink.BitStreamCodec.AddAndMakeArray<FriendInfo>(new uLink.BitStreamCodec.Deserializer(FriendInfo.Deserialize), new uLink.BitStreamCodec.Serializer(FriendInfo.Serialize), uLink.BitStreamTypeCode.Undefined, false);
             uLink.BitStreamCodec.AddAndMakeArray<FriendInvitation>(new uLink.BitStreamCodec.Deserializer(FriendInvitation.Deserialize), new uLink.BitStreamCodec.Serializer(FriendInvitation.Serialize), uLink.BitStreamTypeCode.Undefined, false);
 
-            uGameDB.BitStreamCodec.AddAndMakeArray<FriendListRecord>(new uGameDB.BitStreamCodec.Deserializer(FriendListRecord.Deserialize2), new uGameDB.BitStreamCodec.Serializer(FriendListRecord.Serialize2), uGameDB.BitStreamTypeCode.Undefined, false);
-            uGameDB.BitStreamCodec.AddAndMakeArray<FriendInfo>(new uGameDB.BitStreamCodec.Deserializer(FriendInfo.Deserialize2), new uGameDB.BitStreamCodec.Serializer(FriendInfo.Serialize2), uGameDB.BitStreamTypeCode.Undefined, false);
-            uGameDB.BitStreamCodec.AddAndMakeArray<FriendInvitation>(new uGameDB.BitStreamCodec.Deserializer(FriendInvitation.Deserialize2), new uGameDB.BitStreamCodec.Serializer(FriendInvitation.Serialize2), uGameDB.BitStreamTypeCode.Undefined, false);
+            uGameDB.BitStreamCodec.AddAndMakeArray<FriendListRecord>(new uGameDB.BitStreamCodec.Deserializer(FriendListRecord.DeserializeForGameDB), new uGameDB.BitStreamCodec.Serializer(FriendListRecord.SerializeForGameDB), uGameDB.BitStreamTypeCode.Undefined, false);
+            uGameDB.BitStreamCodec.AddAndMakeArray<FriendInfo>(new uGameDB.BitStreamCodec.Deserializer(FriendInfo.DeserializeForGameDB), new uGameDB.BitStreamCodec.Serializer(FriendInfo.SerializeForGameDB), uGameDB.BitStreamTypeCode.Undefined, false);
+            uGameDB.BitStreamCodec.AddAndMakeArray<FriendInvitation>(new uGameDB.BitStreamCodec.Deserializer(FriendInvitation.DeserializeForGameDB), new uGameDB.BitStreamCodec.Serializer(FriendInvitation.SerializeForGameDB), uGameDB.BitStreamTypeCode.Undefined, false);
         }
 
         private static FriendManager _instance;

@@ -82,7 +82,7 @@ namespace uLobby
 		{
 			// The object is replaced on Stop, so a reference kept by a caller stops updating after
 			// a restart.
-			get { return ServerRegistry._state.statistics2; }
+			get { return ServerRegistry._state.statistics; }
 		}
 
 		//
@@ -113,19 +113,19 @@ namespace uLobby
 
                 // The total counts every attempt. Exactly one of successful or failed is also
                 // incremented, so total equals successful plus failed.
-                ServerRegistry._state.statistics2.serverAdds.Increment(1);
+                ServerRegistry._state.statistics.serverAdds.Increment(1);
                 
                 if (ServerRegistry._state.servers.Exists(s => s.peer == peer))
 				{
 					Log.Warning(LogFlags.ServerRegistry, "Ignoring request to add server ", peer, " since it is already in the server registry");
 
-                    ServerRegistry._state.statistics2.serverAdds.failed.Increment(1);
+                    ServerRegistry._state.statistics.serverAdds.failed.Increment(1);
                     return;
 				}
 
 				Log.Debug(LogFlags.ServerRegistry, "Adding server ", peer, " to server registry");
 
-                ServerRegistry._state.statistics2.serverAdds.successful.Increment(1);
+                ServerRegistry._state.statistics.serverAdds.successful.Increment(1);
 
                 ServerInfo server = new ServerInfo(peer, host, port, data);
 
@@ -148,7 +148,7 @@ namespace uLobby
 				EnsureLobby("use this method");
                 Check.Argument(peer, "peer");
                 
-                ServerRegistry._state.statistics2.serverRemoves.Increment(1);
+                ServerRegistry._state.statistics.serverRemoves.Increment(1);
 
 				ServerInfo server = ServerRegistry._state.servers.Find(s => s.peer == peer);
 
@@ -156,13 +156,13 @@ namespace uLobby
 				{
 					Log.Warning(LogFlags.ServerRegistry, "Ignoring request to remove server ", peer, " since it is not in the server registry");
 					
-					ServerRegistry._state.statistics2.serverRemoves.failed.Increment(1);
+					ServerRegistry._state.statistics.serverRemoves.failed.Increment(1);
 					return;
 				}
 
 				Log.Info(LogFlags.ServerRegistry, "Removing server ", server, " from server registry");
 				
-				ServerRegistry._state.statistics2.serverRemoves.successful.Increment(1);
+				ServerRegistry._state.statistics.serverRemoves.successful.Increment(1);
 
 				ServerRegistry._state.servers.Remove(server);
 
@@ -182,14 +182,14 @@ namespace uLobby
                 Check.Argument(peer, "peer");
                 Check.Argument(data, "data");
 
-                ServerRegistry._state.statistics2.serverDataUpdates.Increment(1);
+                ServerRegistry._state.statistics.serverDataUpdates.Increment(1);
 
 				int index = ServerRegistry._state.servers.FindIndex(s => s.peer == peer);
 				if (index != -1)
 				{
 					Log.Debug(LogFlags.ServerRegistry, "Updating data for server ", ServerRegistry._state.servers[index], " in server registry");
 
-					ServerRegistry._state.statistics2.serverDataUpdates.successful.Increment(1);
+					ServerRegistry._state.statistics.serverDataUpdates.successful.Increment(1);
 
 					ServerRegistry._state.servers[index].RawData = data;
 
@@ -204,7 +204,7 @@ namespace uLobby
 				{
 					Log.Warning(LogFlags.ServerRegistry, "Ignoring data update for unregistered server ", peer);
 
-					ServerRegistry._state.statistics2.serverDataUpdates.failed.Increment(1);
+					ServerRegistry._state.statistics.serverDataUpdates.failed.Increment(1);
 				}
 			}
 		}
@@ -421,7 +421,7 @@ namespace uLobby
 		sealed class RegistryState
 		{
 			public List<ServerInfo> servers = new List<ServerInfo>();
-			public Statistics statistics2 = new Statistics();
+			public Statistics statistics = new Statistics();
 		}
 
 		//
