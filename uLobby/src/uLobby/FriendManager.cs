@@ -373,7 +373,7 @@ namespace uLobby
                     loadedAccount = (Account)account;
                 else
                 {
-                    Request<global::uLobby.Account> accountRequest = AccountManager.Master.GetAccount(account.id);
+                    Request<Account> accountRequest = AccountManager.Master.GetAccount(account.id);
                     yield return accountRequest.WaitUntilDone();
                     if (accountRequest.Fail(request))
                         yield break;
@@ -416,15 +416,15 @@ namespace uLobby
                         yield break;
                 }
 
-                FriendListRecord classification = new FriendListRecord(friends.Cast<IAccount>(), new AccountID[0]);
+                FriendListRecord record = new FriendListRecord(friends.Cast<IAccount>(), new AccountID[0]);
 
-                Request<FriendListRecord> updateRequest = PutFriendListRecordCoroutine(account, classification);
+                Request<FriendListRecord> updateRequest = PutFriendListRecordCoroutine(account, record);
                 yield return updateRequest.WaitUntilDone();
                 if (updateRequest.Fail(request))
                     yield break;
 
-                classification = updateRequest.result;
-                SendRPC("_RPCOnFriendListUpdated", account, classification);
+                record = updateRequest.result;
+                SendRPC("_RPCOnFriendListUpdated", account, record);
             }
 
             /// <summary>
@@ -529,7 +529,6 @@ namespace uLobby
                     if (updateRequest.Fail(request))
                         yield break;
 
-                    record = updateRequest.result;
                     SendRPC("_RPCOnFriendRemoved", account, friend.id);
                 }
             }
@@ -567,8 +566,8 @@ namespace uLobby
                 if (listRequest.Fail(request))
                     yield break;
 
-                FriendListRecord record2 = listRequest.result;
-                if (record2.GetInvitations().Any(i => i.inviter.id == inviter.id))
+                FriendListRecord recipientRecord = listRequest.result;
+                if (recipientRecord.GetInvitations().Any(i => i.inviter.id == inviter.id))
                 {
                     string errorMessage = string.Format("Failed to send friend invitation from account with ID {0} to account with ID {1}, since an invitation has already been sent", inviter.id, recipient.id);
                     Log.Warning(LogFlags.Friend, errorMessage);
@@ -577,15 +576,15 @@ namespace uLobby
                 else
                 {
                     Log.Info(LogFlags.Friend, "Inviting account with ID ", recipient.id, " to become friends with account with ID ", inviter.id);
-                    record2.AddInvitationPlaceholder(inviter);
+                    recipientRecord.AddInvitationPlaceholder(inviter);
 
-                    Request<FriendListRecord> updateRequest = PutFriendListRecordCoroutine(recipient, record2);
+                    Request<FriendListRecord> updateRequest = PutFriendListRecordCoroutine(recipient, recipientRecord);
                     yield return updateRequest.WaitUntilDone();
                     if (updateRequest.Fail(request))
                         yield break;
 
-                    record2 = updateRequest.result;
-                    SendRPC("_RPCOnFriendInvitationReceived", recipient, record2.GetInvitation(inviter));
+                    recipientRecord = updateRequest.result;
+                    SendRPC("_RPCOnFriendInvitationReceived", recipient, recipientRecord.GetInvitation(inviter));
                 }
             }
 
@@ -670,10 +669,10 @@ namespace uLobby
         }
 
         [RPC]
-        internal static void _RPCOnFriendListUpdated(FriendListRecord classification)
+        internal static void _RPCOnFriendListUpdated(FriendListRecord record)
         {
-            Log.Debug(LogFlags.Friend, "Received friend list record ", classification);
-            _state.FriendListRecord = classification;
+            Log.Debug(LogFlags.Friend, "Received friend list record ", record);
+            _state.FriendListRecord = record;
 
             if (!_state.IsLoaded)
             {
@@ -722,14 +721,14 @@ namespace uLobby
             return "[" + account + "]";
         }
 
-        internal static bool TryGetFriendListRecord(AccountID accountCode, out FriendListRecord record)
+        internal static bool TryGetFriendListRecord(AccountID accountID, out FriendListRecord record)
         {
-            return _state.FriendListRecords.TryGetValue(accountCode, out record);
+            return _state.FriendListRecords.TryGetValue(accountID, out record);
         }
 
-        internal static void SetFriendListRecord(AccountID accountCode, FriendListRecord record)
+        internal static void SetFriendListRecord(AccountID accountID, FriendListRecord record)
         {
-            _state.FriendListRecords[accountCode] = record;
+            _state.FriendListRecords[accountID] = record;
         }
 
         [RPC]
@@ -738,10 +737,10 @@ namespace uLobby
             Log.Debug(LogFlags.Friend, "Received add friend request from ", info.sender);
             VerifyAddFriendRequest();
 
-            Account a = AccountManager.Master.GetLoggedInAccount(info.sender);
-            Check.Verify(a != null, "Received add friend request from peer that is not logged in");
+            Account account = AccountManager.Master.GetLoggedInAccount(info.sender);
+            Check.Verify(account != null, "Received add friend request from peer that is not logged in");
 
-            Request.RequireSuccess(Master.AddFriend(a, friendID));
+            Request.RequireSuccess(Master.AddFriend(account, friendID));
         }
 
         [RPC]
@@ -750,10 +749,10 @@ namespace uLobby
             Log.Debug(LogFlags.Friend, "Received remove friend request from ", info.sender);
             VerifyAddFriendRequest();
 
-            Account a = AccountManager.Master.GetLoggedInAccount(info.sender);
-            Check.Verify(a != null, "Peer is not logged in");
+            Account account = AccountManager.Master.GetLoggedInAccount(info.sender);
+            Check.Verify(account != null, "Peer is not logged in");
 
-            Request.RequireSuccess(Master.RemoveFriend(a, friendID));
+            Request.RequireSuccess(Master.RemoveFriend(account, friendID));
         }
 
         [RPC]
@@ -762,10 +761,10 @@ namespace uLobby
             Log.Debug(LogFlags.Friend, "Received send friend invitation request from ", info.sender);
             VerifyAddFriendRequest();
 
-            Account a = AccountManager.Master.GetLoggedInAccount(info.sender);
-            Check.Verify(a != null, "Peer is not logged in");
+            Account account = AccountManager.Master.GetLoggedInAccount(info.sender);
+            Check.Verify(account != null, "Peer is not logged in");
 
-            Request.RequireSuccess(Master.SendFriendInvitation(a, recipientID));
+            Request.RequireSuccess(Master.SendFriendInvitation(account, recipientID));
         }
 
         [RPC]
@@ -842,10 +841,9 @@ namespace uLobby
             return Request.Create<Request<FriendListRecord>>(request => Lobby.FriendOperations.GetFriendListRecordCoroutine(account.id, request), null);
         }
 
-        private static void UpdateFriendLoginStatusFromDatabase(FriendInfo friendInfo)
+        private static void UpdateFriendLoginStatus(FriendInfo friendInfo)
         {
-            bool online = AccountManager.Master.IsLoggedIn(friendInfo.account);
-            friendInfo.SetOnline(online);
+            friendInfo.SetOnline(AccountManager.Master.IsLoggedIn(friendInfo.account));
         }
 
         private static void UpdateLoginStatusInMemory(Account account, bool isOnline)
@@ -865,11 +863,11 @@ namespace uLobby
             }
         }
 
-        internal static FriendInfo CreateFriendInfo(Account a)
+        internal static FriendInfo CreateFriendInfo(Account account)
         {
-            FriendInfo info = new FriendInfo(a, false);
+            FriendInfo info = new FriendInfo(account, false);
 
-            UpdateFriendLoginStatusFromDatabase(info);
+            UpdateFriendLoginStatus(info);
             return info;
         }
 
@@ -900,7 +898,7 @@ namespace uLobby
             // Go in parallell
             List<Request<bool>> accountExistRequests = new List<Request<bool>>(accounts.Count);
             foreach (TAccount account in accounts)
-                accountExistRequests.Add(AccountManager.Master.AccountExists((IAccount)account));
+                accountExistRequests.Add(AccountManager.Master.AccountExists(account));
 
             for (int index = 0; index < accounts.Count; index++)
             {
@@ -920,9 +918,8 @@ namespace uLobby
 
         private static void VerifyValidFriendTargets<TAccount>(IAccount account, IEnumerable<TAccount> friends) where TAccount : IAccount
         {
-            foreach (TAccount friendTemp in friends)
+            foreach (IAccount friend in friends)
             {
-                IAccount friend = (IAccount)friendTemp;
                 Check.VerifyArgument(friend != null, "Friend account was null");
                 Check.VerifyArgument(friend.id != account.id, "Account cannot be added as a friend of itself");
             }
