@@ -54,10 +54,10 @@ namespace uLobby
         /// <summary>
         /// Kept as aliases so older code still compiles.
         /// </summary>
-        [Obsolete("NetworkLogLevel.Informational is deprecated, please use NetworkLogLevel.Info instead")]
+        [Obsolete("LogLevel.Informational is deprecated, please use LogLevel.Info instead")]
         Informational = Info,
 
-        [Obsolete("NetworkLogLevel.Full is deprecated, please use NetworkLogLevel.Debug instead")]
+        [Obsolete("LogLevel.Full is deprecated, please use LogLevel.Debug instead")]
         Full = Debug,
     }
 }

@@ -173,7 +173,7 @@ namespace uLobby
 			}
 
 			/// <summary>
-			/// Replaces the entry's appData. Only the list index and the bytes are sent, so every
+			/// Replaces the entry's data. Only the list index and the bytes are sent, so every
 			/// mirror must hold the list in the same order as the lobby.
 			/// </summary>
 			public static void UpdateServerData(LobbyPeer peer, byte[] data)
@@ -386,17 +386,14 @@ namespace uLobby
 
 		static void OnPeerDisconnected(LobbyPeer peer)
 		{
-			// A local copy of the peer is captured by the lambda below.
-			LobbyPeer whatPeer = peer;
-
 			// If the peer which disconnected was a game server, remove it from the server registry
-			ServerInfo server = _state.servers.Find(s => s.peer == whatPeer);
+			ServerInfo server = _state.servers.Find(s => s.peer == peer);
 			if (server != null)
 			{
-				Log.Info(LogFlags.ServerRegistry, "Server ", whatPeer, " disconnected, removing from server registry");
+				Log.Info(LogFlags.ServerRegistry, "Server ", peer, " disconnected, removing from server registry");
 				// Goes through Master.RemoveServer so the removal is broadcast and counted like an
 				// explicit request.
-				Master.RemoveServer(whatPeer);
+				Master.RemoveServer(peer);
 			}
 		}
 
