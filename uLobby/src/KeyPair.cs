@@ -59,7 +59,7 @@ internal sealed class KeyPair {
                 if(data.Length < prefixLength || data[0] != SecuritySession.Header) {
                     return null;
                 }
-                dataKey = rsa.Decrypt(data.AsSpan(1, prefixLength - 1).ToArray(), RSAEncryptionPadding.OaepSHA256);
+                dataKey = rsa.Decrypt(data.AsSpan(1, prefixLength - 1), RSAEncryptionPadding.OaepSHA256);
             }
         } catch(CryptographicException) {
             return null;

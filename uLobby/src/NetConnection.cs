@@ -15,7 +15,7 @@ internal sealed class NetConnection {
     const int WindowSize = 128;
     const int UserHeaderSize = 4;
     const int FragmentHeaderSize = 10;
-    const int SystemHeaderSize = 2;
+    internal const int SystemHeaderSize = 2;
     const int MinimumTransmissionUnit = 64;
     const int NotificationCopies = 3;
 
@@ -141,7 +141,7 @@ internal sealed class NetConnection {
     /// Ends the connection: at once when it is still in its handshake, otherwise it is Disconnecting
     /// until the next ReadEvent finds what was sent reliably acknowledged, or timeoutSeconds have
     /// passed. With sendNotification the other side gets a Disconnect with the reason, once nothing
-    /// reliable waits (or when the node is disposed first).
+    /// reliable waits or timeoutSeconds have passed (or when the node is disposed first).
     /// </summary>
     public void Close(string reason, float timeoutSeconds, bool sendNotification, bool unused) {
         if(state == ConnectionState.Disconnected || state == ConnectionState.Disconnecting) {

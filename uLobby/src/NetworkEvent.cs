@@ -1,5 +1,5 @@
 /// <summary>
-/// What NetworkNode.ReadEvent hands out. Data, StatusChanged, DebugMessage and BadMessage are raised
+/// What ServerSocket.ReadEvent and ClientSocket.ReadEvent hand out. Data, StatusChanged, DebugMessage and BadMessage are raised
 /// unless turned off; ConnectionApproval, ConnectionRejected and VerboseDebugMessage only when
 /// registered with RegisterCallback.
 /// </summary>

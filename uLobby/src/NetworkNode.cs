@@ -155,7 +155,7 @@ internal abstract class NetworkNode : IDisposable {
         foreach(NetConnection connection in new List<NetConnection>(connections.Values)) {
             connection.Update(now);
         }
-        foreach(NetConnection connection in new List<NetConnection>(connections.Values)) {
+        foreach(NetConnection connection in connections.Values) {
             connection.FlushAcknowledgements();
         }
     }

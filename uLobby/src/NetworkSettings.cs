@@ -1,7 +1,8 @@
 using System;
 
 /// <summary>
-/// Read by the node whenever it needs a value, so changes made after the node is created take effect.
+/// Read by the node whenever it needs a value, so changes made after the node is created take effect;
+/// the socket's (type, buffer sizes, local IP, listen port) only until Start or Connect opens it.
 /// Times are in seconds.
 /// </summary>
 internal sealed class NetworkSettings {

@@ -39,14 +39,14 @@ internal sealed class ServerSocket : NetworkNode {
     }
 
     protected override void HandleUnknownSender(byte[] data, int length, uLink.NetworkEndPoint sender, double now) {
-        if(length < 2 || data[0] != (byte)PacketType.System || data[1] != (byte)ConnectionMessageType.Connect) {
+        if(length < NetConnection.SystemHeaderSize || data[0] != (byte)PacketType.System || data[1] != (byte)ConnectionMessageType.Connect) {
             IgnoreUnknownSender(data, length, sender);
             return;
         }
         string appIdentifier;
         byte[] hailData;
         try {
-            using(BinaryReader reader = new BinaryReader(new MemoryStream(data, 2, length - 2), Encoding.UTF8)) {
+            using(BinaryReader reader = new BinaryReader(new MemoryStream(data, NetConnection.SystemHeaderSize, length - NetConnection.SystemHeaderSize), Encoding.UTF8)) {
                 appIdentifier = reader.ReadString();
                 int hailLength = reader.ReadInt32();
                 hailData = hailLength < 0 ? null : reader.ReadBytes(hailLength);
