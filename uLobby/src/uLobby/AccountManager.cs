@@ -712,7 +712,7 @@ namespace uLobby
         private static void VerifyUsage(string action)
         {
             VerifyLobby(action);
-            Check.Verify(Lobby.StorageManager != null && Lobby.isConnectedToDatabase, "Must be connected to database to use account manager");
+            Check.Verify(Lobby.isConnectedToDatabase, "Must be connected to database to use account manager");
         }
 
         private sealed class AccountState

@@ -53,8 +53,7 @@ namespace uLobby
         internal RSA CreateRsa()
         {
             RSA rsa = RSA.Create();
-            int bytesRead;
-            rsa.ImportPkcs8PrivateKey(_keyBytes, out bytesRead);
+            rsa.ImportPkcs8PrivateKey(_keyBytes, out _);
             return rsa;
         }
 

@@ -43,8 +43,7 @@ namespace uLobby
         {
             using (RSA rsa = RSA.Create())
             {
-                int bytesRead;
-                rsa.ImportSubjectPublicKeyInfo(keyBytes, out bytesRead);
+                rsa.ImportSubjectPublicKeyInfo(keyBytes, out _);
                 _keyBytes = rsa.ExportSubjectPublicKeyInfo();
             }
         }
@@ -54,8 +53,7 @@ namespace uLobby
         internal RSA CreateRsa()
         {
             RSA rsa = RSA.Create();
-            int bytesRead;
-            rsa.ImportSubjectPublicKeyInfo(_keyBytes, out bytesRead);
+            rsa.ImportSubjectPublicKeyInfo(_keyBytes, out _);
             return rsa;
         }
 
