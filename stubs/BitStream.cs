@@ -37,7 +37,8 @@ namespace uLink
     /// <summary>
     /// Values written one after the other. A type-safe stream puts a type tag before each value (an array
     /// also gets its element tag) and checks it on read; other streams hold the values alone. Strings,
-    /// byte[] and arrays carry their length (-1 for null); values of codec types a presence byte.
+    /// byte[] and arrays carry their length (-1 for null); values of reference-type codec types a
+    /// presence byte.
     /// </summary>
     public class BitStream {
         readonly List<byte> buffer;
@@ -114,8 +115,7 @@ namespace uLink
                 }
                 return ReadArrayBody(elementType, null);
             }
-            Type type = BuiltInType(code);
-            if(type == null) {
+            if(BuiltInType(code) == null) {
                 throw new InvalidOperationException("Cannot read a value of tag " + code + " without its type");
             }
             return ReadBuiltIn(code);

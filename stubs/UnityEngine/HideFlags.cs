@@ -8,7 +8,6 @@ namespace UnityEngine {
         None = 0,
         HideInHierarchy = 1,
         HideInInspector = 2,
-        DontSave = 4,
         NotEditable = 8
     }
 }

@@ -43,14 +43,6 @@ namespace uGameDB {
             }
         }
 
-        /// <summary>False when the key was missing.</summary>
-        public bool Remove(string key) {
-            CheckConnected();
-            lock(store) {
-                return GetTable().Remove(key);
-            }
-        }
-
         Dictionary<string, byte[]> GetTable() {
             Dictionary<string, byte[]> table;
             if(!store.TryGetValue(name, out table)) {
