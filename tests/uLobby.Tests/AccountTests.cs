@@ -242,9 +242,9 @@ namespace uLobby.Tests
             yield return record.WaitUntilDone();
             uGameDB.BitStream stored = new uGameDB.BitStream(true);
             stored.Write(record.result);
-            string bytes = Encoding.UTF8.GetString(stored.data);
+            string storedText = Encoding.UTF8.GetString(stored.data);
             replies.Add("Stored " + name + " " + record.result.passwordHash.Verify(password) + " " + record.result.passwordHash.Verify(password + "x")
-                + " " + bytes.Contains(password) + " " + record.result.passwordHash);
+                + " " + storedText.Contains(password) + " " + record.result.passwordHash);
         }
     }
 }

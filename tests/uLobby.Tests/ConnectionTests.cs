@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Xunit;
-using R = uLobby.Tests.ConnectionRemote;
 
 namespace uLobby.Tests
 {
@@ -16,35 +15,35 @@ namespace uLobby.Tests
         public void PeersConnectCallAndDisconnect()
         {
             PeerContext lobby = new PeerContext("lobby"), server = new PeerContext("server"), client = new PeerContext("client");
-            int port = (int)Do(lobby, nameof(R.StartLobby), "secret");
+            int port = (int)Do(lobby, nameof(ConnectionRemote.StartLobby), "secret");
             Assert.True(lobby.Saw("LobbyInitialized") && lobby.Saw("uLobby_OnLobbyInitialized"));
-            Assert.False((bool)Do(lobby, nameof(R.DatabaseConnected)));
-            Assert.Equal("NoError", (string)Do(server, nameof(R.Connect), port, "secret", true));
-            Assert.Equal("NoError", (string)Do(client, nameof(R.Connect), port, "secret", false));
+            Assert.False((bool)Do(lobby, nameof(ConnectionRemote.DatabaseConnected)));
+            Assert.Equal("NoError", (string)Do(server, nameof(ConnectionRemote.Connect), port, "secret", true));
+            Assert.Equal("NoError", (string)Do(client, nameof(ConnectionRemote.Connect), port, "secret", false));
             PeerContext.RunUntil(() => server.Saw("uLobby_OnConnected") && client.Saw("uLobby_OnConnected"), 10, lobby, server, client);
             Assert.True(server.Saw("Connected 1") && client.Saw("Connected 2"));
             Assert.True(lobby.Saw("PeerConnected Server 1") && lobby.Saw("uLobby_OnPeerConnected Server 1") && lobby.Saw("PeerConnected Client 2"));
             Assert.Equal("1|2|True True|2 1 1", Peers(lobby));
 
-            long[] before = (long[])Do(lobby, nameof(R.Traffic));
-            Do(client, nameof(R.Tell), "Tell", new int[0], 0);
-            Do(server, nameof(R.Tell), "Tell", new int[0], (int)(LobbyMessageFlags.Unreliable | LobbyMessageFlags.Unencrypted | LobbyMessageFlags.TypeUnsafe));
-            Do(client, nameof(R.Tell), "Nobody", new int[0], 0);
-            Do(client, nameof(R.Tell), "Later", new int[0], 0);
-            Do(lobby, nameof(R.Tell), "Tell", new[] { 1 }, 0);
-            Do(lobby, nameof(R.Tell), "Tell", new[] { 1, 2 }, 0);
+            long[] before = (long[])Do(lobby, nameof(ConnectionRemote.Traffic));
+            Do(client, nameof(ConnectionRemote.Tell), "Tell", new int[0], 0);
+            Do(server, nameof(ConnectionRemote.Tell), "Tell", new int[0], (int)(LobbyMessageFlags.Unreliable | LobbyMessageFlags.Unencrypted | LobbyMessageFlags.TypeUnsafe));
+            Do(client, nameof(ConnectionRemote.Tell), "Nobody", new int[0], 0);
+            Do(client, nameof(ConnectionRemote.Tell), "Later", new int[0], 0);
+            Do(lobby, nameof(ConnectionRemote.Tell), "Tell", new[] { 1 }, 0);
+            Do(lobby, nameof(ConnectionRemote.Tell), "Tell", new[] { 1, 2 }, 0);
             string told = "Tell 7 seven 1.2 a.b from ";
             PeerContext.RunUntil(() => lobby.Saw("Later ended") && Count(server, told + "Lobby 0") == 2 && client.Saw(told + "Lobby 0"), 10, lobby, server, client);
             Assert.True(lobby.Saw(told + "Client 2") && lobby.Saw(told + "Server 1") && lobby.Saw("Later begun"));
-            long[] after = (long[])Do(lobby, nameof(R.Traffic));
+            long[] after = (long[])Do(lobby, nameof(ConnectionRemote.Traffic));
             Assert.All(Enumerable.Range(0, 4), i => Assert.True(after[i] > before[i], "traffic counter " + i));
             Assert.Equal(new long[] { 3, 4, 3 }, new[] { after[4] - before[4], after[5] - before[5], after[6] - before[6] });   // "Nobody" has no receiver
 
             // Told disconnects come at once; a peer not told would wait for its 2 s timeout (Remote.Init).
-            Do(client, nameof(R.Disconnect), -1);
+            Do(client, nameof(ConnectionRemote.Disconnect), -1);
             PeerContext.RunUntil(() => client.Saw("uLobby_OnDisconnected") && lobby.Saw("uLobby_OnPeerDisconnected Client 2"), 1, lobby, server, client);
             Assert.Equal("1||True False|1 1 0", Peers(lobby));
-            Do(lobby, nameof(R.Disconnect), 1);
+            Do(lobby, nameof(ConnectionRemote.Disconnect), 1);
             PeerContext.RunUntil(() => server.Saw("Disconnected") && lobby.Saw("PeerDisconnected Server 1"), 1, lobby, server);
             Assert.Equal("||False False|0 0 0", Peers(lobby));
             PeerContext.Quit(client, server, lobby);
@@ -54,13 +53,13 @@ namespace uLobby.Tests
         public void WrongPasswordsAreRefusedAndASilentLobbyIsGivenUpAfterTheRetries()
         {
             PeerContext lobby = new PeerContext("lobby"), wrong = new PeerContext("wrong"), none = new PeerContext("none"), lost = new PeerContext("lost");
-            int port = (int)Do(lobby, nameof(R.StartLobby), "secret");
+            int port = (int)Do(lobby, nameof(ConnectionRemote.StartLobby), "secret");
             using (UdpClient silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
-                Do(wrong, nameof(R.Connect), port, "Secret", false);
-                Do(none, nameof(R.Connect), port, "", true);
-                Do(lost, nameof(R.Connect), ((IPEndPoint)silent.Client.LocalEndPoint).Port, "secret", false);
-                int[] ports = { (int)Do(wrong, nameof(R.LocalPort)), (int)Do(lost, nameof(R.LocalPort)) };
+                Do(wrong, nameof(ConnectionRemote.Connect), port, "Secret", false);
+                Do(none, nameof(ConnectionRemote.Connect), port, "", true);
+                Do(lost, nameof(ConnectionRemote.Connect), ((IPEndPoint)silent.Client.LocalEndPoint).Port, "secret", false);
+                int[] ports = { (int)Do(wrong, nameof(ConnectionRemote.LocalPort)), (int)Do(lost, nameof(ConnectionRemote.LocalPort)) };
                 PeerContext.RunUntil(() => wrong.Saw("uLobby_OnFailedToConnect InvalidPassword") && none.Saw("FailedToConnect InvalidPassword")
                     && lost.Saw("uLobby_OnFailedToConnect ConnectionTimeout"), 10, lobby, wrong, none, lost);
                 int connects = 0;
@@ -79,29 +78,29 @@ namespace uLobby.Tests
         {
             PeerContext lobby = new PeerContext("lobby"), server = new PeerContext("server"), client = new PeerContext("client"), other = new PeerContext("other");
             foreach (PeerContext peer in new[] { lobby, server, client, other })
-                Do(peer, nameof(R.ShortTimeout));
-            int port = (int)Do(lobby, nameof(R.StartLobby), "");
-            Do(server, nameof(R.Connect), port, "", true);
-            Do(client, nameof(R.Connect), port, "", false);
+                Do(peer, nameof(ConnectionRemote.ShortTimeout));
+            int port = (int)Do(lobby, nameof(ConnectionRemote.StartLobby), "");
+            Do(server, nameof(ConnectionRemote.Connect), port, "", true);
+            Do(client, nameof(ConnectionRemote.Connect), port, "", false);
             PeerContext.RunUntil(() => server.Saw("Connected 1") && client.Saw("Connected 2"), 10, lobby, server, client);
             Stopwatch clock = Stopwatch.StartNew();
             PeerContext.RunUntil(() => clock.Elapsed.TotalSeconds > 1.5, 10, lobby, server, client);
             Assert.False(server.Saw("Disconnected") || client.Saw("Disconnected"));
 
             // Told disconnects come at once; a peer not told would wait for its timeout (at least 0.75 s).
-            Do(lobby, nameof(R.Disconnect), -1);
+            Do(lobby, nameof(ConnectionRemote.Disconnect), -1);
             PeerContext.RunUntil(() => server.Saw("Disconnected") && client.Saw("Disconnected"), 0.5, lobby, server, client);
             PeerContext.RunUntil(() => lobby.Saw("uLobby_OnDisconnected"), 10, lobby);
             Assert.True(lobby.Saw("PeerDisconnected Server 1") && lobby.Saw("PeerDisconnected Client 2"));
 
-            port = (int)Do(lobby, nameof(R.StartLobby), "");
-            Do(client, nameof(R.Connect), port, "", false);
+            port = (int)Do(lobby, nameof(ConnectionRemote.StartLobby), "");
+            Do(client, nameof(ConnectionRemote.Connect), port, "", false);
             PeerContext.RunUntil(() => Count(client, "Connected 1") == 1, 10, lobby, client);
             PeerContext.Quit(lobby);
             PeerContext.RunUntil(() => Count(client, "Disconnected") == 2, 0.5, client);
 
-            port = (int)Do(other, nameof(R.StartLobby), "");
-            Do(server, nameof(R.Connect), port, "", true);
+            port = (int)Do(other, nameof(ConnectionRemote.StartLobby), "");
+            Do(server, nameof(ConnectionRemote.Connect), port, "", true);
             PeerContext.RunUntil(() => Count(server, "Connected 1") == 2, 10, other, server);
             clock.Restart();
             PeerContext.RunUntil(() => Count(server, "Disconnected") == 2, 10, server);
@@ -111,12 +110,12 @@ namespace uLobby.Tests
 
         static object Do(PeerContext peer, string method, params object[] args)
         {
-            return peer.Call(typeof(R), method, args);
+            return peer.Call(typeof(ConnectionRemote), method, args);
         }
 
         static string Peers(PeerContext lobby)
         {
-            return (string)Do(lobby, nameof(R.Peers));
+            return (string)Do(lobby, nameof(ConnectionRemote.Peers));
         }
 
         static int Count(PeerContext peer, string line)

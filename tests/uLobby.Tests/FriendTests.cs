@@ -14,18 +14,18 @@ namespace uLobby.Tests
             Join(lobby, a, port, "anna");
             string idB = Join(lobby, b, port, "bert");
 
-            a.Call(typeof(FriendPeer), nameof(FriendPeer.Send), "invite", idB);
+            a.Call(typeof(FriendRemote), nameof(FriendRemote.Send), "invite", idB);
             PeerContext.RunUntil(() => b.Saw("InvitationReceived anna>bert"), 10, lobby, a, b);
             Assert.Equal(new[] { "invitation anna" }, List(b));
-            b.Call(typeof(FriendPeer), nameof(FriendPeer.Answer), true);
+            b.Call(typeof(FriendRemote), nameof(FriendRemote.Answer), true);
             PeerContext.RunUntil(() => a.Saw("InvitationAccepted anna>bert") && a.Saw("FriendAdded bert") && b.Saw("FriendAdded anna"), 10, lobby, a, b);
             Assert.Equal(new[] { "friend bert online" }, List(a));
             Assert.Equal(new[] { "friend anna online" }, List(b));
 
-            b.Call(typeof(FriendPeer), nameof(FriendPeer.LogOut));
+            b.Call(typeof(FriendRemote), nameof(FriendRemote.LogOut));
             PeerContext.RunUntil(() => a.Saw("FriendLoggedOut bert, list: friend bert offline"), 10, lobby, a, b);
             Assert.Equal(new[] { "friend bert offline" }, List(a));
-            b.Call(typeof(FriendPeer), nameof(FriendPeer.LogIn), "bert");
+            b.Call(typeof(FriendRemote), nameof(FriendRemote.LogIn), "bert");
             PeerContext.RunUntil(() => a.Saw("FriendLoggedIn bert, list: friend bert online") && b.Saw("FriendListLoaded 1 0"), 10, lobby, a, b);
             Assert.Equal(new[] { "friend bert online" }, List(a));
             Assert.Equal(new[] { "friend anna online" }, List(b));
@@ -40,17 +40,17 @@ namespace uLobby.Tests
             Join(lobby, a, port, "anna");
             string idB = Join(lobby, b, port, "bert");
 
-            a.Call(typeof(FriendPeer), nameof(FriendPeer.Send), "invite", idB);
+            a.Call(typeof(FriendRemote), nameof(FriendRemote.Send), "invite", idB);
             PeerContext.RunUntil(() => b.Saw("InvitationReceived anna>bert"), 10, lobby, a, b);
-            b.Call(typeof(FriendPeer), nameof(FriendPeer.LogOut));
+            b.Call(typeof(FriendRemote), nameof(FriendRemote.LogOut));
             PeerContext.RunUntil(() => b.Saw("LoggedOut bert"), 10, lobby, a, b);
-            b.Call(typeof(FriendPeer), nameof(FriendPeer.LogIn), "bert");
+            b.Call(typeof(FriendRemote), nameof(FriendRemote.LogIn), "bert");
             PeerContext.RunUntil(() => b.Saw("FriendListLoaded 0 1"), 10, lobby, a, b);
             Assert.Equal(new[] { "invitation anna" }, List(b));
 
-            b.Call(typeof(FriendPeer), nameof(FriendPeer.Answer), false);
+            b.Call(typeof(FriendRemote), nameof(FriendRemote.Answer), false);
             PeerContext.RunUntil(() => a.Saw("InvitationDeclined anna>bert"), 10, lobby, a, b);
-            lobby.Call(typeof(FriendPeer), nameof(FriendPeer.Master), "list", idB, null);
+            lobby.Call(typeof(FriendRemote), nameof(FriendRemote.Master), "list", idB, null);
             PeerContext.RunUntil(() => lobby.Saw("stored " + idB + ": "), 10, lobby, a, b);
             Assert.Empty(List(a));
             Assert.Empty(List(b));
@@ -66,16 +66,16 @@ namespace uLobby.Tests
             Join(lobby, a, port, "anna");
             string idB = Join(lobby, b, port, "bert");
 
-            a.Call(typeof(FriendPeer), nameof(FriendPeer.Send), "add", idB);
+            a.Call(typeof(FriendRemote), nameof(FriendRemote.Send), "add", idB);
             PeerContext.RunUntil(() => a.Saw("FriendAdded bert"), 10, lobby, a, b);
             Assert.Equal(new[] { "friend bert online" }, List(a));
             PeerContext.Quit(b);
             PeerContext.RunUntil(() => a.Saw("FriendLoggedOut bert, list: friend bert offline"), 10, lobby, a);
             Assert.Equal(new[] { "friend bert offline" }, List(a));
 
-            a.Call(typeof(FriendPeer), nameof(FriendPeer.LogOut));
+            a.Call(typeof(FriendRemote), nameof(FriendRemote.LogOut));
             PeerContext.RunUntil(() => a.Saw("LoggedOut anna"), 10, lobby, a);
-            a.Call(typeof(FriendPeer), nameof(FriendPeer.LogIn), "anna");
+            a.Call(typeof(FriendRemote), nameof(FriendRemote.LogIn), "anna");
             PeerContext.RunUntil(() => a.Saw("FriendListLoaded 1 0"), 10, lobby, a);
             Assert.Equal(new[] { "friend bert offline" }, List(a));
             PeerContext b2 = new PeerContext("b2");
@@ -92,15 +92,15 @@ namespace uLobby.Tests
             int port = lobby.Call<int>(typeof(Remote), nameof(Remote.StartLobbyWithDatabase));
             string idA = Join(lobby, a, port, "anna"), idB = Join(lobby, b, port, "bert");
 
-            lobby.Call(typeof(FriendPeer), nameof(FriendPeer.Master), "set", idA, idB);
+            lobby.Call(typeof(FriendRemote), nameof(FriendRemote.Master), "set", idA, idB);
             PeerContext.RunUntil(() => lobby.Saw("set done") && List(a).Length == 1, 10, lobby, a, b);
             Assert.Equal(new[] { "friend bert online" }, List(a));
 
-            lobby.Call(typeof(FriendPeer), nameof(FriendPeer.Authoritative), true);
-            a.Call(typeof(FriendPeer), nameof(FriendPeer.Send), "remove", idB);
-            a.Call(typeof(FriendPeer), nameof(FriendPeer.LogOut));
+            lobby.Call(typeof(FriendRemote), nameof(FriendRemote.Authoritative), true);
+            a.Call(typeof(FriendRemote), nameof(FriendRemote.Send), "remove", idB);
+            a.Call(typeof(FriendRemote), nameof(FriendRemote.LogOut));
             PeerContext.RunUntil(() => a.Saw("LoggedOut anna"), 10, lobby, a, b);
-            lobby.Call(typeof(FriendPeer), nameof(FriendPeer.Master), "list", idA, null);
+            lobby.Call(typeof(FriendRemote), nameof(FriendRemote.Master), "list", idA, null);
             PeerContext.RunUntil(() => lobby.Saw("stored " + idA + ": friend bert online"), 10, lobby, a, b);
             Assert.False(a.Saw("FriendRemoved bert"));
             PeerContext.Quit(a, b, lobby);
@@ -112,13 +112,13 @@ namespace uLobby.Tests
             PeerContext lobby = new PeerContext("lobby"), a = new PeerContext("a"), b = new PeerContext("b");
             int port = lobby.Call<int>(typeof(Remote), nameof(Remote.StartLobbyWithDatabase));
             string idA = Join(lobby, a, port, "anna"), idB = Join(lobby, b, port, "bert");
-            Assert.Equal("ArgumentException", a.Call<string>(typeof(FriendPeer), nameof(FriendPeer.Send), "invite", idA));
+            Assert.Equal("ArgumentException", a.Call<string>(typeof(FriendRemote), nameof(FriendRemote.Send), "invite", idA));
 
             string[][] calls = { new[] { "invite", "invite done" }, new[] { "invite", "invite failed FriendException Unknown" },
                 new[] { "remove", "remove failed FriendException Unknown" }, new[] { "add", "add done" }, new[] { "add", "add failed FriendException AlreadyFriends" } };
             foreach (string[] call in calls)
             {
-                lobby.Call(typeof(FriendPeer), nameof(FriendPeer.Master), call[0], idA, idB);
+                lobby.Call(typeof(FriendRemote), nameof(FriendRemote.Master), call[0], idA, idB);
                 PeerContext.RunUntil(() => lobby.Saw(call[1]), 10, lobby, a, b);
             }
             PeerContext.RunUntil(() => a.Saw("FriendAdded bert"), 10, lobby, a, b);
@@ -131,29 +131,29 @@ namespace uLobby.Tests
 
         static string[] List(PeerContext peer)
         {
-            return peer.Call<string[]>(typeof(FriendPeer), nameof(FriendPeer.List));
+            return peer.Call<string[]>(typeof(FriendRemote), nameof(FriendRemote.List));
         }
 
         static string Join(PeerContext lobby, PeerContext peer, int port, string name, bool register = true)
         {
             peer.Call(typeof(Remote), nameof(Remote.ConnectClient), port, "");
             PeerContext.RunUntil(() => peer.Call<bool>(typeof(Remote), nameof(Remote.IsConnected)), 10, lobby, peer);
-            peer.Call(typeof(FriendPeer), nameof(FriendPeer.Hook));
+            peer.Call(typeof(FriendRemote), nameof(FriendRemote.Hook));
             if (register)
             {
-                peer.Call(typeof(FriendPeer), nameof(FriendPeer.Register), name);
+                peer.Call(typeof(FriendRemote), nameof(FriendRemote.Register), name);
                 PeerContext.RunUntil(() => peer.Saw("Registered " + name), 10, lobby, peer);
             }
-            peer.Call(typeof(FriendPeer), nameof(FriendPeer.LogIn), name);
+            peer.Call(typeof(FriendRemote), nameof(FriendRemote.LogIn), name);
             PeerContext.RunUntil(() => peer.Saw("FriendListLoaded 0 0"), 10, lobby, peer);
-            return peer.Call<string>(typeof(FriendPeer), nameof(FriendPeer.Id));
+            return peer.Call<string>(typeof(FriendRemote), nameof(FriendRemote.Id));
         }
     }
 
     /// <summary>Runs inside a peer or the lobby: account and friend calls, friend events as Remote lines.</summary>
-    public static class FriendPeer
+    public static class FriendRemote
     {
-        static FriendInvitation last;
+        static FriendInvitation lastInvitation;
 
         public static void Hook()
         {
@@ -164,7 +164,7 @@ namespace uLobby.Tests
             FriendManager.OnFriendRemoved += friend => Remote.Add("FriendRemoved " + friend.name);
             FriendManager.OnFriendLoggedIn += friend => Remote.Add("FriendLoggedIn " + friend.name + ", list: " + string.Join(", ", List()));
             FriendManager.OnFriendLoggedOut += friend => Remote.Add("FriendLoggedOut " + friend.name + ", list: " + string.Join(", ", List()));
-            FriendManager.OnFriendInvitationReceived += i => { last = i; Remote.Add("InvitationReceived " + Names(i)); };
+            FriendManager.OnFriendInvitationReceived += i => { lastInvitation = i; Remote.Add("InvitationReceived " + Names(i)); };
             FriendManager.OnFriendInvitationAccepted += i => Remote.Add("InvitationAccepted " + Names(i));
             FriendManager.OnFriendInvitationDeclined += i => Remote.Add("InvitationDeclined " + Names(i));
         }
@@ -197,9 +197,9 @@ namespace uLobby.Tests
         public static void Answer(bool accept)
         {
             if (accept)
-                last.Accept();
+                lastInvitation.Accept();
             else
-                last.Decline();
+                lastInvitation.Decline();
         }
 
         /// <summary>A FriendManager call from a peer; an exception thrown at the call is returned by its type name.</summary>

@@ -192,7 +192,7 @@ namespace uLobby.Tests
                             if (toLobby) client = sender;
                             datagrams.Add(datagram);
                             int direction = toLobby ? 0 : 1;
-                            if (datagram.Length >= 4 && datagram[0] == 1 && forwarded[direction].Add(datagram[1] << 16 | datagram[2] | datagram[3] << 8) && changes[direction] != null)
+                            if (datagram.Length >= 4 && datagram[0] == (byte)PacketType.User && forwarded[direction].Add(datagram[1] << 16 | datagram[2] | datagram[3] << 8) && changes[direction] != null)
                             {
                                 datagram = changes[direction](datagram);
                                 changes[direction] = null;

@@ -168,9 +168,9 @@ namespace uLobby.Tests
         [Fact]
         public void GameServerRegistersUpdatesAndRemovesItself()
         {
-            PeerContext[] p = Start("lobby", "server", "client", "late client");
-            PeerContext server = p[1], late = p[3];
-            Join(server, p[2]);
+            PeerContext[] peers = Start("lobby", "server", "client", "late client");
+            PeerContext server = peers[1], late = peers[3];
+            Join(server, peers[2]);
 
             Do(server, nameof(RegistryRemote.Add), 7000, "Arena", 8);
             RunUntilAllSaw("Added Server 1 127.0.0.1:7000 Arena/8");
@@ -195,9 +195,9 @@ namespace uLobby.Tests
         [Fact]
         public void MirrorsStayInStepWithTheLobbysList()
         {
-            PeerContext[] p = Start("lobby", "server", "server 2", "client", "late client");
-            PeerContext first = p[1], second = p[2], late = p[4];
-            Join(first, second, p[3]);
+            PeerContext[] peers = Start("lobby", "server", "server 2", "client", "late client");
+            PeerContext first = peers[1], second = peers[2], late = peers[4];
+            Join(first, second, peers[3]);
 
             Do(first, nameof(RegistryRemote.Add), 7000, "Arena", 8);
             RunUntilAllSaw("Added Server 1 127.0.0.1:7000 Arena/8");
@@ -221,9 +221,9 @@ namespace uLobby.Tests
         [Fact]
         public void ServerThatDisconnectsIsRemovedEverywhere()
         {
-            PeerContext[] p = Start("lobby", "server", "client");
-            PeerContext server = p[1];
-            Join(server, p[2]);
+            PeerContext[] peers = Start("lobby", "server", "client");
+            PeerContext server = peers[1];
+            Join(server, peers[2]);
             Do(server, nameof(RegistryRemote.Add), 7000, "Arena", 8);
             RunUntilAllSaw("Added Server 1 127.0.0.1:7000 Arena/8");
 
@@ -238,9 +238,9 @@ namespace uLobby.Tests
         [Fact]
         public void AuthoritativeLobbyIgnoresPeersAndObeysLobbyCode()
         {
-            PeerContext[] p = Start("lobby", "server", "client");
-            PeerContext server = p[1];
-            Join(server, p[2]);
+            PeerContext[] peers = Start("lobby", "server", "client");
+            PeerContext server = peers[1];
+            Join(server, peers[2]);
             Do(lobby, nameof(RegistryRemote.Authoritative), true);
 
             TextWriter stderr = Console.Error;
@@ -276,8 +276,8 @@ namespace uLobby.Tests
         [Fact]
         public void MistakesAreRefusedAndEveryAttemptCounted()
         {
-            PeerContext[] p = Start("lobby", "server", "client");
-            PeerContext server = p[1], client = p[2];
+            PeerContext[] peers = Start("lobby", "server", "client");
+            PeerContext server = peers[1], client = peers[2];
             Join(server, client);
 
             Assert.Equal("Must be connected as server to add server to the server registry", client.Call<string>(typeof(RegistryRemote), nameof(RegistryRemote.Refused), "AddServer"));
