@@ -105,6 +105,6 @@ internal sealed class SecurityController {
 
     public static bool HasSecurityHeader(NetworkBuffer packet) {
         // Checks only the first byte. An empty packet never has the header.
-        return packet.Data.Length >= 1 && packet.Data[0] == 64;
+        return packet.Data.Length >= 1 && packet.Data[0] == SecuritySession.Header;
     }
 }

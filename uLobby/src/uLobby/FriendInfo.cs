@@ -76,9 +76,9 @@ public class FriendInfo
     /// </summary>
     internal static void SerializeForGameDB(uGameDB.BitStream stream, object instance, params object[] context)
 	{
-        var fi = (FriendInfo) instance;
+        var friendInfo = (FriendInfo) instance;
 
-        stream.Write(fi.account);
+        stream.Write(friendInfo.account);
     }
 
     #endregion

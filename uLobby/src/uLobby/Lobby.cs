@@ -1278,22 +1278,22 @@ namespace uLobby
 			connection.Send(buffer, message.GetChannel());
 		}
 
-		internal static void RegisterSystem(ILifecycle newSystem)
+		internal static void RegisterSystem(ILifecycle system)
 		{
-			if (!activeLobby.Systems.Contains(newSystem))
+			if (!activeLobby.Systems.Contains(system))
 			{
-				activeLobby.Systems.Add(newSystem);
-				activeLobby.Listeners.Add(newSystem);
+				activeLobby.Systems.Add(system);
+				activeLobby.Listeners.Add(system);
 			}
 		}
 
-		internal static void UnregisterSystem(ILifecycle newSystem)
+		internal static void UnregisterSystem(ILifecycle system)
 		{
-			if (activeLobby.Systems.Contains(newSystem))
+			if (activeLobby.Systems.Contains(system))
 			{
-				activeLobby.Systems.Remove(newSystem);
-				activeLobby.Listeners.Remove(newSystem);
-				newSystem.Stop();
+				activeLobby.Systems.Remove(system);
+				activeLobby.Listeners.Remove(system);
+				system.Stop();
 			}
 		}
 
