@@ -44,7 +44,7 @@ internal sealed class NetworkSettings {
     /// <summary>
     /// The number of connections a server keeps at once; a Connect beyond it is rejected.
     /// </summary>
-    public void SetMinimumAllocableConnections(int count) {
+    public void SetMaximumConnections(int count) {
         maximumConnections = count;
     }
 

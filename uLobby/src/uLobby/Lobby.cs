@@ -378,7 +378,7 @@ namespace uLobby
 			NetworkSettings config = new NetworkSettings("uLobby");
 			config.SetListenPort(listenPort);
 			config.SetPeerListenPort(listenPort);
-			config.SetMinimumAllocableConnections(maximumConnections);
+			config.SetMaximumConnections(maximumConnections);
 			activeLobby.Server = new ServerSocket(config);
 			activeLobby.Server.RegisterCallback(NetworkEvent.ConnectionApproval, true);
 
